@@ -1,0 +1,7 @@
+namespace SomedayDesk;
+
+/// <summary>Which way an outlook leans, and how likely that is.</summary>
+internal readonly record struct Odds(Lean Lean, int Chance);
+
+/// <summary>One outlook period, with its temperature odds and its precipitation odds.</summary>
+internal sealed record Outlook(string Period, Odds Temperature, Odds Precipitation);
