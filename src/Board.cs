@@ -461,7 +461,7 @@ sealed class Board
 
     /// <summary>The titles of the goals still open on the board.</summary>
     public IReadOnlyList<string> GoalNames => OnBoard
-        .Where(w => w.Kind is WidgetKind.Note or WidgetKind.Checklist or WidgetKind.Countdown
+        .Where(w => w.Kind is WidgetKind.Goal or WidgetKind.Steps or WidgetKind.Countdown
                  && !w.Reached && !string.IsNullOrWhiteSpace(w.Text))
         .Select(w => w.Text.Trim()).ToList();
 

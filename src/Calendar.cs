@@ -75,7 +75,7 @@ static class Calendar
             .Where(w => w.Reached
                      && w.ReachedOn is { } day && day >= from && day <= to
                      && (w.Kind == WidgetKind.Goal || w.Kind == WidgetKind.Countdown
-                         || w.Kind == WidgetKind.List || w.Kind == WidgetKind.Plan))
+                         || w.Kind == WidgetKind.Steps || w.Kind == WidgetKind.Progress))
             .Select(w => new Mark(Name(w), w.ReachedOn!.Value))
             .OrderBy(m => m.Day)
             .ToList();

@@ -1013,15 +1013,15 @@ internal sealed partial class EditWindow : Window
         dayLine.Children.Add(clockLine);
         // An unknown repeat shows the first choice, but row.Repeat keeps the unknown value until
         // another choice is picked.
-        Button repeatButton = Theme.Chooser(Reminders.Repeats.Select(r => r.What).ToArray(),
-            Math.Max(0, Array.FindIndex(Reminders.Repeats, r => r.Kind == row.Repeat)),
-            i => row.Repeat = Reminders.Repeats[i].Kind, "How it repeats",
+        Button repeatButton = Theme.Chooser(Reminders.Repeats.Select(r => r.Label).ToArray(),
+            Math.Max(0, Array.FindIndex(Reminders.Repeats, r => r.Choice == row.Repeat)),
+            i => row.Repeat = Reminders.Repeats[i].Choice, "How it repeats",
             fontSize: 12.5);
         repeatButton.Margin = new Thickness(0, 0, 6, 6);
         dayLine.Children.Add(repeatButton);
         // Shown only with a time (set from its box below, and when the row is
         // filled in from before): a thing to do has nothing to be reminded of.
-        Button lead = Theme.Chooser(Reminders.Befores.Select(b => b.Words).ToArray(),
+        Button lead = Theme.Chooser(Reminders.Befores.Select(b => b.Label).ToArray(),
             Math.Max(0, Array.FindIndex(Reminders.Befores, b => b.Minutes == row.Before)),
             i => row.Before = Reminders.Befores[i].Minutes, "How long before an appointment it reminds you",
             fontSize: 12.5);

@@ -158,7 +158,7 @@ internal sealed partial class HoneycombPanel : Canvas
 			cell.ToolTip = reminder.Text + ", " + Reminders.Clock(reminder.Time!.Value)
 				+ (Reminders.RepeatWords(reminder) is { Length: > 0 } every ? ", " + every : "")
 				+ ". It reminds you "
-				+ (Reminders.Befores.Where(b => b.Minutes == reminder.Before).Select(b => b.Words).FirstOrDefault()
+				+ (Reminders.Befores.Where(b => b.Minutes == reminder.Before).Select(b => b.Label).FirstOrDefault()
 					?? reminder.Before + " minutes before").ToLowerInvariant() + ".";
 			return;
 		}
@@ -284,8 +284,8 @@ internal sealed partial class HoneycombPanel : Canvas
 		DockPanel.SetDock(timeField, Dock.Left);
 		line.Children.Add(timeField);
 		Repeat chosen = Repeat.Never;
-		var repeat = Theme.Chooser(Reminders.Repeats.Select(r => r.Words).ToArray(), 0,
-			i => chosen = Reminders.Repeats[i].Repeat, "How it repeats", 11.5, null);
+		var repeat = Theme.Chooser(Reminders.Repeats.Select(r => r.Label).ToArray(), 0,
+			i => chosen = Reminders.Repeats[i].Choice, "How it repeats", 11.5, null);
 		repeat.Margin = new Thickness(5, 0, 0, 0);
 		repeat.Padding = new Thickness(8, 3, 8, 4);
 		line.Children.Add(repeat);

@@ -6,6 +6,9 @@ namespace SomedayDesk;
 /// sign that they are on their own. Each step advances when I can tell the thing happened, or
 /// once it has been up long enough.
 /// </summary>
+/// <summary>The tour's steps in order; the first is 0, since Coach never sets it.</summary>
+enum CoachStep { AddGoal, SeeGoal, AddHabit, CheckHabit, MoveCard, Done, Over }
+
 readonly record struct CoachState(int Goals, int Habits, int DoneToday, bool Unpinned, bool CardOnBoard, bool Busy);
 
 /// <summary>

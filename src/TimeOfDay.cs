@@ -1,5 +1,8 @@
 namespace SomedayDesk
 {
+    /// <summary>The parts of a day; the names are the icons' resource names.</summary>
+    internal enum DayPart { Night, Morning, Afternoon, Evening }
+
     /// <summary>What part of the day it is, for the picture and the wording.</summary>
     internal static class TimeOfDay
     {

@@ -128,7 +128,7 @@ namespace SomedayDesk
             WidgetKind.Steps    => widget.Steps.Count == 0 ? 0 : (double)widget.Steps.Count(s => s.Done) / widget.Steps.Count,
             WidgetKind.Progress => Fraction(widget),
 
-            _ when widget.Reached && widget.Kind is WidgetKind.Number or WidgetKind.Checklist => 1,
+            _ when widget.Reached && widget.Kind is WidgetKind.Goal or WidgetKind.Steps => 1,
             _ => null
         };
 
@@ -144,12 +144,12 @@ namespace SomedayDesk
             var (best, bestRun) = habits.Select(h => (h, run: Streak(h, today))).OrderByDescending(x => x.run).FirstOrDefault();
             // Nulls drop out, so widgets with nothing to reach don't pull the average down.
             var left = ws.Where(w => !w.Reached).Select(Done).OfType<double>().ToList();
-            var goals = ws.Count(w => !w.Reached && w.Kind is WidgetKind.Number or WidgetKind.Checklist or WidgetKind.Progress);
+            var goals = ws.Count(w => !w.Reached && w.Kind is WidgetKind.Goal or WidgetKind.Steps or WidgetKind.Progress);
             return new(habits.Count(h => DoneOn(h, today)), habits.Count, bestRun, bestRun > 0 ? best.Name : null, left.Count > 0 ? left.Average() : null, goals);
         }
 
         // 12 → "$12", 3.50 → "$3.5", and leave "3 km" alone: the unit is whatever was typed
-        public static string Amount(double amount, string unit)
+        public static string Amount(double amount, string? unit = null)
         {
             // Whole numbers show no decimals and others one, both with US thousands commas: 1200 →
             // "1,200", 3.56 → "3.6".

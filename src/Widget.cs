@@ -1,5 +1,17 @@
 namespace SomedayDesk;
 
+/// <summary>What a card is. The numbers are stored in settings, so new kinds go at the end.</summary>
+internal enum WidgetKind { Goal, Words, Photo, Countdown, Habits, Steps, Progress, Calendar, Weather, Pc, Reminders, Inspiration }
+
+/// <summary>What a Time card shows.</summary>
+internal enum CalendarSpan { Digital, Analog, Year, Month, Moon }
+
+/// <summary>What a Weather card shows: the next hours, this week, days 8 to 14, the next 3 months, planting.</summary>
+internal enum WeatherView { Hours, Week, Outlook, Season, Planting }
+
+/// <summary>What a PC card shows.</summary>
+internal enum PcView { Processor, Memory, Network, Drives, Power }
+
 /// <summary>
 /// One card on the desk: its kind, where it sits, and what each kind keeps.
 /// </summary>
@@ -103,7 +115,7 @@ internal sealed class Widget
     /// <summary>
     /// The unit that goes with Target.
     /// </summary>
-    public string Unit { get; set; }
+    public string? Unit { get; set; }
 
     /// <summary>
     /// Whether the card shows only today's things.

@@ -33,18 +33,18 @@ internal static class Glance
             yield return (w.Text, null, d == 0 ? "Today!" : d == 1 ? "1 day" : d.ToString("N0", US) + " days");
         }
 
-        foreach (var w in cards.Where(w => !w.Reached && (w.Kind is WidgetKind.Steps or WidgetKind.Goal))
-                               .OrderByDescending(w => w.Done()))
+        foreach (var w in cards.Where(w => !w.Reached && (w.Kind is WidgetKind.Steps or WidgetKind.Progress))
+                               .OrderByDescending(w => Tracking.Done(w)))
         {
-            // A null Done() sorts last in the descending order and is drawn as 0.
-            var fraction = w.Done().GetValueOrDefault();
+            // A null Tracking.Done sorts last in the descending order and is drawn as 0.
+            var fraction = Tracking.Done(w).GetValueOrDefault();
             var figure = w.Kind == WidgetKind.Steps
                 ? $"{w.Steps.Count(s => s.Done)} of {w.Steps.Count}"
                 : Tracking.Amount(w.Amount, w.Unit);
             yield return (w.Text, fraction, figure);
         }
 
-        foreach (var w in cards.Where(w => w.Kind == WidgetKind.Note && !w.Reached))
+        foreach (var w in cards.Where(w => w.Kind == WidgetKind.Goal && !w.Reached))
             yield return (w.Text, null, "someday");
     }
 
