@@ -1,4 +1,5 @@
 using System.Windows;
+using System.IO;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -174,7 +175,7 @@ sealed class Board
             if (AdCell is (int attachedRow, int attachedColumn) && last == (attachedRow, attachedColumn))
                 foreach (var cell in Comb.FillOrder(Free(Attached.Where(w => w != widget)), leftFirst: false))
                 {
-                    var (x, y) = Corner(panel, cell.row, cell.column);
+                    var (x, y) = Corner(panel, cell.Row, cell.Column);
                     if (taken.Contains(cell) || !OnScreen(x, y, panel.scale)) continue;
                     slot = cell; widget.X = x; widget.Y = y;
                     break;
@@ -222,7 +223,7 @@ sealed class Board
     /// <summary>The free comb cells around the given cards, without the ad's cell.</summary>
     IEnumerable<(int row, int column)> Free(IEnumerable<Widget> attached) =>
         Comb.FreeSlots(attached.Select(w => (w.Row!.Value, w.Column!.Value)))
-            .Where(c => AdCell is not (var r, var col) || c.row != r || c.column != col);
+            .Where(c => AdCell is not (var r, var col) || c.Row != r || c.Column != col);
     /// <summary>The ad's home: the first of the two cells either side of the panel
     /// that lies on a screen.</summary>
     public (int row, int column)? AdHome()
@@ -277,13 +278,13 @@ sealed class Board
         if (PanelComb?.Invoke() is not { } panel) return null;
         // These are the footprints of cards standing free of the comb. A cell whose middle falls
         // in one is skipped, so a new card does not land on top of it.
-        var container = windows.SelectMany(w => w.Footprints()).Where(f => f.widget.Row is null).Select(f => f.middle).ToList();
+        var container = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();
         foreach (var cell in Comb.FillOrder(Free(Attached), leftFirst))
         {
-            var (x, y) = Corner(panel, cell.row, cell.column);
+            var (x, y) = Corner(panel, cell.Row, cell.Column);
             var middle = new System.Windows.Point(x + Comb.Width * panel.scale / 2, y + Comb.Height * panel.scale / 2);
             if (OnScreen(x, y, panel.scale) && !container.Any(r => r.Contains(middle)))
-                return new Slot(cell.row, cell.column, x, y);
+                return new Slot(cell.Row, cell.Column, x, y);
         }
         return null;
     }
@@ -291,7 +292,7 @@ sealed class Board
     public List<Slot> AdSlots()
     {
         if (PanelComb?.Invoke() is not { } panel) return new();
-        var container = windows.SelectMany(w => w.Footprints()).Where(f => f.widget.Row is null).Select(f => f.middle).ToList();
+        var container = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();
         var slots = new List<Slot>();
         foreach (var cell in Free(Attached))
         {
@@ -320,7 +321,7 @@ sealed class Board
         var old = windows.ToList();
         windows.Clear();
         var monitors = Native.Monitors();
-        if (monitors.Count == 0) return;
+        if (monitors.Count == 0) { Retire(old); return; }
         var primary = monitors.FirstOrDefault(m => m.info.IsPrimary);
         // When no monitor is flagged primary, the default tuple has a zero handle and the first
         // monitor stands in.
@@ -428,7 +429,7 @@ sealed class Board
                 var card = new Widget { Kind = WidgetKind.Inspiration, Sources = kind, TodayOnly = widget.TodayOnly };
                 // New cards split from a shelved card go straight into the widgets, with the
                 // reached state copied. The others are only returned.
-                if (widget.OnShelf) { card.OnShelf = true; card.Reached = widget.Reached; card.ReachedOn = widget.ReachedOn; settings.Widgets.Add(card); }
+                if (widget.OnShelf) { card.OnShelf = true; card.Reached = widget.Reached; card.ReachedOn = widget.ReachedOn; settings.Widgets.Add(card); settings.Save(); }
                 else spun.Add(card);
             }
         }
@@ -705,7 +706,7 @@ sealed class Board
         // When the panel's centre is on no work area, the default rect has zero width and the
         // panel's own rect becomes the area.
         if (work.Width == 0) work = panel;
-        var containers = windows.SelectMany(w => w.Footprints()).Select(f => f.middle).ToList();
+        var containers = windows.SelectMany(w => w.Footprints()).Select(f => f.Area).ToList();
         // The panel itself is an obstacle too.
         containers.Add(new System.Windows.Rect(panel.Left, panel.Top, panel.Width, panel.Height));
         var size = new System.Windows.Size(Comb.Width * scale, Comb.Height * scale);

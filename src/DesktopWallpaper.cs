@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace SomedayDesk;
@@ -24,10 +25,9 @@ internal static partial class DesktopWallpaper
         for (uint i = 0; i < count; i++)
         {
             wall.GetMonitorDevicePathAt(i, out string id);
-            string pic = "";
-            // A monitor whose wallpaper can't be read is recorded as empty, so Restore leaves it
-            // alone.
-            try { wall.GetWallpaper(id, out pic); } catch (COMException) { }
+            string pic;
+            // A monitor whose wallpaper can't be read is not recorded, so Restore leaves it alone.
+            try { wall.GetWallpaper(id, out pic); } catch (COMException) { continue; }
             saved.Pictures[id] = pic ?? "";
         }
         wall.GetPosition(out int position);
@@ -37,7 +37,7 @@ internal static partial class DesktopWallpaper
         return saved;
     }
 
-    public static void Set(Func<string, Native.RECT, string> pictureFor)
+    public static void Set(Func<string, Native.RECT, string?> pictureFor)
     {
         var wall = Create();
         wall.GetMonitorDevicePathCount(out uint count);
@@ -64,8 +64,8 @@ internal static partial class DesktopWallpaper
         // The colour is set first so that it is restored on the early-return path too.
         wall.SetBackgroundColor(saved.BackgroundColor);
 
-        // An empty dictionary also passes this test, so nothing recorded means no wallpaper.
-        if (saved.Pictures.Values.All(string.IsNullOrEmpty))
+        // Only monitors that were read count: with nothing recorded, every monitor is left alone.
+        if (saved.Pictures.Count > 0 && saved.Pictures.Values.All(string.IsNullOrEmpty))
         {
             // Nothing was set at all; SPI_SETDESKWALLPAPER with an empty path is the way to
             // say "no wallpaper", which is all that there was.
@@ -88,6 +88,12 @@ internal static partial class DesktopWallpaper
     }
 
     private static IDesktopWallpaper Create() => (IDesktopWallpaper)new DesktopWallpaperClass();
+
+    /// <summary>The Windows class that serves IDesktopWallpaper.</summary>
+    [ComImport, Guid("C2CF3110-460E-4FC1-B9D0-8A1C0C9CC4BD")]
+    private class DesktopWallpaperClass
+    {
+    }
 
     /// <summary>
     /// Methods must stay in this exact order, because a COM interface declared this way is called

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -369,12 +370,13 @@ internal sealed partial class EditWindow : Window
                 numbers.ColumnDefinitions.Add(new ColumnDefinition());
                 numbers.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
                 numbers.ColumnDefinitions.Add(new ColumnDefinition());
-                // The box shows a formatted amount once either number is set, and "0" otherwise.
+                // The box shows the amount as it's stored (so saving it unchanged keeps it exactly)
+                // once either number is set, and "0" otherwise.
                 // The goal box stays empty until a goal is set, so it asks to be filled in.
                 AddNumber(numbers, 0, "So far:", amount, widget.Target > 0 || widget.Amount > 0
-                    ? Tracking.Amount(widget.Amount) : "0");
+                    ? widget.Amount.ToString(CultureInfo.GetCultureInfo("en-US")) : "0");
                 AddNumber(numbers, 2, "The goal:", target,
-                    widget.Target > 0 ? Tracking.Amount(widget.Target) : "");
+                    widget.Target > 0 ? widget.Target.ToString(CultureInfo.GetCultureInfo("en-US")) : "");
                 AddNumber(numbers, 4, "Counted in:", unit, widget.Unit ?? "");
                 progress.Children.Add(numbers);
                 progress.Children.Add(Hint("Like $, miles, books or pounds (optional). Add to it on the panel's Today tab."));
@@ -911,6 +913,122 @@ internal sealed partial class EditWindow : Window
         return hint;
     }
 
+    /// <summary>
+    /// Reads the window into the card, one branch a kind. On a problem it says what in the
+    /// window and returns false, and the dialog stays open to be fixed.
+    /// </summary>
+    private bool TrySave()
+    {
+        string words = text.Text.Trim();
+        DateOnly today = DateOnly.FromDateTime(DateTime.Today);
+        // As for Steps and Progress, the reached day is set only when the card newly becomes
+        // reached.
+        void SaveReached()
+        {
+            bool done = reached.IsChecked == true;
+            if (done && !widget.Reached) widget.ReachedOn = today;
+            widget.Reached = done;
+        }
+        // With no pill on (a span missing from SpanOrder), the card keeps its own span.
+        void SaveSpan()
+        {
+            int on = Array.FindIndex(spans, pill => pill.IsChecked == true);
+            if (on >= 0) widget.Span = SpanOrder[on];
+        }
+        switch (widget.Kind)
+        {
+            case WidgetKind.Goal:
+                if (words.Length == 0) { problem.Text = "Write the goal first."; return false; }
+                widget.Text = words;
+                SaveReached();
+                return true;
+            case WidgetKind.Words:
+                if (words.Length == 0) { problem.Text = "Write the words first."; return false; }
+                widget.Text = words;
+                return true;
+            case WidgetKind.Photo:
+                if (chosenPicture is null && string.IsNullOrEmpty(widget.Photo)) { problem.Text = "Choose a picture first."; return false; }
+                if (!SavePicture()) return false;
+                widget.Text = words;
+                return true;
+            case WidgetKind.Countdown when asReminder:
+                // The kind changes only once the reminder is saved, so a failed save stays a countdown.
+                if (!TrySaveReminders("")) return false;
+                widget.Kind = WidgetKind.Reminders;
+                return true;
+            case WidgetKind.Countdown when asTime:
+                widget.Kind = WidgetKind.Calendar;
+                SaveSpan();
+                return true;
+            case WidgetKind.Countdown:
+                if (!SavePicture()) return false;
+                widget.Text = words;
+                widget.Date = date.SelectedDate is { } day ? DateOnly.FromDateTime(day) : null;
+                SaveReached();
+                return true;
+            case WidgetKind.Habits:
+            case WidgetKind.Steps:
+            case WidgetKind.Progress:
+                return TrySaveTracking(words);
+            case WidgetKind.Reminders:
+                return TrySaveReminders(words);
+            case WidgetKind.Calendar:
+                SaveSpan();
+                return true;
+            case WidgetKind.Weather:
+            {
+                // A new card can have several views on: the first is this card, and each other
+                // one a card of its own. An existing card has only its own on.
+                List<WeatherView> views = [.. Enum.GetValues<WeatherView>().Where(view => WeatherPicked((int)view))];
+                if (views.Count == 0) { problem.Text = "Pick at least one thing to show."; return false; }
+                widget.View = views[0];
+                // Cleared on every call, so repeated Save attempts don't pile up duplicate cards.
+                More.Clear();
+                More.AddRange(views.Skip(1).Select(view => new Widget { Kind = WidgetKind.Weather, View = view }));
+                return true;
+            }
+            case WidgetKind.Pc:
+            {
+                List<PcView> gauges = [.. Enum.GetValues<PcView>().Where(gauge => PcPicked((int)gauge))];
+                if (gauges.Count == 0) { problem.Text = "Pick at least one thing to show."; return false; }
+                widget.Gauge = gauges[0];
+                More.Clear();
+                More.AddRange(gauges.Skip(1).Select(gauge => new Widget { Kind = WidgetKind.Pc, Gauge = gauge }));
+                return true;
+            }
+            case WidgetKind.Inspiration:
+                return TrySaveInspiration(words);
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Takes the window's picture into the card: a newly chosen one is copied in and the card's
+    /// old copy deleted, "No picture" deletes it, and otherwise the card keeps its own. The focus
+    /// goes with the picture. False, with the problem said, when the new one can't be copied.
+    /// </summary>
+    private bool SavePicture()
+    {
+        if (chosenPicture is not null)
+        {
+            if (Photos.Keep(chosenPicture) is not { } stored)
+            {
+                problem.Text = "That picture couldn't be copied. Try another.";
+                return false;
+            }
+            Photos.Delete(widget.Photo);
+            widget.Photo = stored;
+        }
+        else if (pictureCleared)
+        {
+            Photos.Delete(widget.Photo);
+            widget.Photo = null;
+        }
+        widget.FocusX = widget.Photo is null ? null : focus.X;
+        widget.FocusY = widget.Photo is null ? null : focus.Y;
+        return true;
+    }
+
     private bool TrySaveTracking(string words)
     {
         DateOnly today = DateOnly.FromDateTime(DateTime.Today);
@@ -1098,9 +1216,9 @@ internal sealed partial class EditWindow : Window
             }
             saved.Add(reminder);
         }
-        if (saved.Count > KeptOffset)
+        if (saved.Count > Reminders.Most)
         {
-            problem.Text = $"A card holds up to {KeptOffset} reminders. Take some off, or add another Reminders card.";
+            problem.Text = $"A card holds up to {Reminders.Most} reminders. Take some off, or add another Reminders card.";
             return false;
         }
         // An empty name falls back to the default name.

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using BravoTra.Diagnostics;
+using Path = System.Windows.Shapes.Path;
 
 namespace SomedayDesk;
 
@@ -203,7 +204,7 @@ internal sealed partial class HoneycombPanel : Canvas
 
 		// done = coral, open = paper
 		var thingCell = Cell(row, column, done ? "SD.Coral" : "SD.Paper", stack,
-			picture, done ? OpenTabOverPicture : null, tick: !done);
+			picture, done ? OpenTabOverPicture : null, glow: !done);
 		EditCorner(thingCell, card, done);  // its corner mark edits the reminder
 		AsButton(thingCell, reminder.Text, done ? "Done. Click to undo." : "Click when it's done",
 			() =>
@@ -246,17 +247,13 @@ internal sealed partial class HoneycombPanel : Canvas
 				HorizontalAlignment = HorizontalAlignment.Center,
 				ToolTip = "Add an appointment to be reminded of, or a thing to do",
 			};
-			addOne.Click += (s, e) =>
-			{
-				addingReminder = true;
-				// The flag is set first, so the next build of this cell shows the fields instead
-				// of the button.
-				First(card => card.Kind == WidgetKind.Reminders)?.Add?.Invoke();
-			};
+			// Open sets the flag first, so the next build of this cell shows the fields instead
+			// of the button.
+			addOne.Click += new ReminderCard { Panel = this }.Open;
 			LookInk(addOne);
 			tab.Children.Add(addOne);
 			// paper (an empty cell)
-			Cell(row, column, "SD.Paper", tab, picture, tick: true);
+			Cell(row, column, "SD.Paper", tab, picture, glow: true);
 			return;
 		}
 
@@ -283,9 +280,9 @@ internal sealed partial class HoneycombPanel : Canvas
 		timeField.Padding = new Thickness(8, 4, 8, 4);
 		DockPanel.SetDock(timeField, Dock.Left);
 		line.Children.Add(timeField);
-		Repeat chosen = Repeat.Never;
+		var card = new ReminderCard { Panel = this, repeat = Repeat.Never, what = what, time = time, timeField = timeField, day = day };
 		var repeat = Theme.Chooser(Reminders.Repeats.Select(r => r.Label).ToArray(), 0,
-			i => chosen = Reminders.Repeats[i].Choice, "How it repeats", 11.5, null);
+			card.PickRepeat, "How it repeats", 11.5, null);
 		repeat.Margin = new Thickness(5, 0, 0, 0);
 		repeat.Padding = new Thickness(8, 3, 8, 4);
 		line.Children.Add(repeat);
@@ -299,31 +296,126 @@ internal sealed partial class HoneycombPanel : Canvas
 		stack.Children.Add(buttons);
 		LookInk(stack);
 
-		void CloseCard() => First(card => card.Kind == WidgetKind.Reminders)?.Close?.Invoke();
-		void Added()
-		{
-			// Settle returns null for input it won't take. The form then stays open with what was
-			// typed.
-			if (Reminders.Settle(what.Text, day.SelectedDate, time.Text, chosen) is not { } reminder)
-				return;
-			Widget card = First(card => card.Kind == WidgetKind.Reminders)!;
-			// The reminder goes on the card before the board hears of it, and the form closes only
-			// after that.
-			card.Reminders.Add(reminder);
-			board.ReminderAdded(card, reminder);
-			CloseCard();
-		}
-
-		add.Click += (s, e) => Added();
-		cancel.Click += (s, e) => CloseCard();
+		// Add keeps the form open with what was typed when the text is empty or the time can't be
+		// read; a reminder goes on the first Reminders card, or a new card when there is none.
+		add.Click += card.AddClicked;
+		cancel.Click += card.CloseClicked;
 		// Enter adds and Escape cancels from either text box. The date picker has no such keys.
-		what.KeyDown += (s, e) => { if (e.Key == Key.Enter) Added(); else if (e.Key == Key.Escape) CloseCard(); };
-		time.KeyDown += (s, e) => { if (e.Key == Key.Enter) Added(); else if (e.Key == Key.Escape) CloseCard(); };
+		what.KeyDown += card.KeyPressed;
+		time.KeyDown += card.KeyPressed;
 		// Focus waits for Loaded because a WPF element can't take focus before it is in the visual
 		// tree.
-		what.Loaded += (s, e) => what.Focus();
+		what.Loaded += card.Loaded;
 		// paper (an empty cell)
-		Cell(row, column, "SD.Paper", stack, picture, tick: false);
+		Cell(row, column, "SD.Paper", stack, picture, glow: false);
+	}
+
+	/// <summary>
+	/// The glance: the countdowns coming, soonest first and at most MostGoals of them, worded as
+	/// Glance words them, then the cells to add a goal and a habit in place (not on a still
+	/// panel). Last, for the end of the Today cells, a cell for each photo card.
+	/// </summary>
+	private (List<Action<int, int>> First, List<Action<int, int>> Last) GlanceCells(List<Widget> cards, DateOnly today, bool picture)
+	{
+		var first = new List<Action<int, int>>();
+		// Glance.Goals gives the dated cards in date order, the order they are given here, so
+		// each line pairs with its card.
+		var dated = cards.Where(w => Upcoming(w, today)).OrderBy(w => w.Date).ToList();
+		foreach (var (card, goal) in dated.Zip(Glance.Goals(dated, today)).Take(MostGoals))
+			first.Add((r, c) => EditCorner(Cell(r, c, "SD.Paper",
+				Stack(Heading(goal.Figure, 24), Heading(Glance.Short(goal.Text), 15)), picture), card));
+		if (!still)
+		{
+			first.Add((r, c) => AddingCell(r, c, Quick.Goal, picture));
+			first.Add((r, c) => AddingCell(r, c, Quick.Habit, picture));
+		}
+
+		var last = new List<Action<int, int>>();
+		foreach (var card in cards.Where(w => w.Kind == WidgetKind.Photo && w.Photo is not null))
+			last.Add((r, c) => PictureCell(r, c, card, picture));
+		return (first, last);
+	}
+
+	/// <summary>
+	/// A cell to add a goal or a habit right here: its button, and once that's pressed, a box for
+	/// the name with Add and Cancel. The tour points at it.
+	/// </summary>
+	private void AddingCell(int row, int column, Quick kind, bool picture)
+	{
+		var what = kind == Quick.Goal ? "goal" : "habit";
+		var stack = new StackPanel { Width = CellWidth - 44 };
+		if (adding != kind)
+		{
+			var medallion = new Grid { Width = 40, Height = 40, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 6) };
+			medallion.Children.Add(Theme.Paint(Theme.Paint(new Ellipse { StrokeThickness = 1 },
+				Shape.FillProperty, "SD.Pill"), Shape.StrokeProperty, "SD.Line"));
+			medallion.Children.Add(Theme.Paint(new TextBlock
+			{
+				Text = kind == Quick.Goal ? "\uE7C1" : "\uECAD",
+				FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
+				FontSize = 18,
+				HorizontalAlignment = HorizontalAlignment.Center,
+				VerticalAlignment = VerticalAlignment.Center,
+			}, TextBlock.ForegroundProperty, "SD.Ink"));
+			stack.Children.Add(medallion);
+			stack.Children.Add(Words(kind == Quick.Goal ? "A dream, in a few words?" : "Something to do each day?",
+				Theme.Sans, 11.5, "SD.SoftInk", 0, 6));
+			var start = new Button
+			{
+				Content = "+ Add a " + what,
+				Style = Theme.Button,
+				FontSize = 11.5,
+				Padding = new Thickness(10, 2, 10, 3),
+				HorizontalAlignment = HorizontalAlignment.Center,
+				ToolTip = kind == Quick.Goal ? "Add a goal to your board" : "Add a habit to check off each day",
+			};
+			start.Click += (s, e) => StartAdding(kind);
+			stack.Children.Add(start);
+		}
+		else
+		{
+			var name = new TextBox { FontSize = 12, MaxLength = 80 };
+			var field = Theme.HintedField(name, kind == Quick.Goal ? "Your goal..." : "Your habit...");
+			field.Padding = new Thickness(8, 4, 8, 4);
+			stack.Children.Add(field);
+			var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 7, 0, 0) };
+			var add = new Button { Content = "Add", Style = Theme.Primary, FontSize = 12, Padding = new Thickness(12, 3, 12, 4) };
+			var cancel = new Button { Content = "Cancel", Style = Theme.Button, FontSize = 12, Padding = new Thickness(10, 3, 10, 4), Margin = new Thickness(6, 0, 0, 0) };
+			add.Click += (s, e) => FinishAdding(kind, name, what);
+			cancel.Click += (s, e) => CancelAdding();
+			buttons.Children.Add(add);
+			buttons.Children.Add(cancel);
+			stack.Children.Add(buttons);
+			// Enter adds and Escape cancels.
+			name.KeyDown += (s, e) => AddingKeyDown(kind, name, what, e);
+			// Focus waits for Loaded, when the box is in the visual tree.
+			name.Loaded += (s, e) => name.Focus();
+		}
+		LookInk(stack);
+		var cell = Cell(row, column, "SD.Paper", stack, picture, glow: adding != kind);
+		marks.TryAdd(kind == Quick.Goal ? Mark.AddGoal : Mark.AddHabit, cell);
+	}
+
+	/// <summary>
+	/// A photo card's picture filling its cell, cut to the card's shape around its focus, with its
+	/// caption over it; a picture that can't be read leaves the cell plain.
+	/// </summary>
+	private void PictureCell(int row, int column, Widget card, bool picture)
+	{
+		var caption = string.IsNullOrWhiteSpace(card.Text) ? null : Words(Glance.Short(card.Text), Theme.Display, 15, "SD.Ink", 0, 0);
+		var cell = Cell(row, column, "SD.Paper", caption, picture);
+		if (Photos.Preview(card.Photo!) is { } photo)
+		{
+			var crop = Photos.Crop(photo.PixelWidth, photo.PixelHeight, CellWidth / (2 * CellRadius), card.FocusX ?? 0.5, card.FocusY ?? 0.5);
+			// Just above the face, under the halo and the caption.
+			cell.Children.Insert(1, new Path
+			{
+				Data = Outline(new Point(CellWidth / 2, CellRadius)),
+				Fill = new ImageBrush(photo) { Viewbox = crop, Stretch = Stretch.Fill },
+				IsHitTestVisible = false,
+			});
+		}
+		EditCorner(cell, card);
 	}
 
 	// Today's cells, in order: the glance cells, today's reminders and a cell to add
@@ -418,7 +510,7 @@ internal sealed partial class HoneycombPanel : Canvas
 			// The turner takes the one slot that pageSize left out.
 			var (row, column) = PageCells[^1];
 			Cell(row, column, "SD.Paper", PageTurner(todayPage, pages, page => todayPage = page),
-				picture, tick: false);
+				picture, glow: false);
 		}
 	}
 

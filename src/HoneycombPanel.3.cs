@@ -1,11 +1,16 @@
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
+using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Effects;
+using System.Windows.Shapes;
 using System.Windows.Threading;
 using BravoTra.Diagnostics;
+using Path = System.Windows.Shapes.Path;
 
 namespace SomedayDesk;
 
@@ -129,29 +134,15 @@ internal sealed partial class HoneycombPanel : Canvas
         // A card with no portion to show draws an empty ring.
         double portion = Tracking.Done(card) ?? 0;
         FrameworkElement ring = Glance.Ring(portion,
-            Math.Floor(portion * 100).ToString(US) + "%", Tracking.Amount(card.Amount, card.Unit) + " of " + Tracking.Amount(card.Target, card.Unit));
+            Math.Floor(portion * 100).ToString(US) + "%", Tracking.Amount(card.Amount, card.Unit) + " of " + Tracking.Amount(card.Target, card.Unit), Tracking.IsThere(card));
         ring.Margin = new Thickness(0);
         ring.LayoutTransform = new System.Windows.Media.ScaleTransform(ProgressRingScale, ProgressRingScale);
         panel.Children.Add(ring);
         TextBox amount = new() { FontSize = 12.5, ToolTip = "How much to add (a minus sign takes away)" };
         AutomationProperties.SetName(amount, "Add to " + card.Text);
         Button add = new() { Content = "Add", Style = Theme.Button, FontSize = 12.5, Padding = new Thickness(10, 3, 10, 4), Margin = new Thickness(6, 0, 0, 0) };
-        void Go()
-        {
-            // Text that does not parse is ignored with the box left as typed. The number is read
-            // with US culture and Float style, so a sign, a decimal point and an exponent are
-            // accepted but thousands separators are not. A minus sign takes away.
-            if (!double.TryParse(amount.Text, System.Globalization.NumberStyles.Float, US, out var added)) return;
-            // A card with no amount yet counts as starting from zero.
-            card.Amount = Tracking.Clamp((card.Amount ?? 0) + added, card.Target);
-            card.AmountOn = today;
-            amount.Clear();
-            AppLog.Info("Progress added from the panel");
-            board.Saved();
-            Refresh();
-        }
-        add.Click += (_, _) => Go();
-        amount.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Go(); } };
+        add.Click += (_, _) => AddProgress(amount, card, today);
+        amount.KeyDown += (_, e) => ProgressKeyDown(amount, card, today, e);
         DockPanel row2 = new() { Margin = new Thickness(6, 6, 6, 0) };
         DockPanel.SetDock(add, Dock.Right);
         row2.Children.Add(add);
@@ -194,7 +185,7 @@ internal sealed partial class HoneycombPanel : Canvas
         (string Name, string Hint, DisplayMode Mode)[] ways =
         [
             ("Behind icons", "The board becomes part of the wallpaper, behind the desktop's icons, when you close the panel; opening it brings the cards up to use", DisplayMode.BehindIcons),
-            ("Under windows", "The board and this panel sit on the desktop like wallpaper, over its icons: your windows cover them, and Show desktop brings them up", DisplayMode.Wallpaper),
+            ("Under windows", "The board and this panel sit on the desktop like wallpaper, over its icons: your windows cover them, and Show desktop brings them up", DisplayMode.OnDesktop),
             ("On top", "The board and this panel above every window, all the time", DisplayMode.OnTop),
         ];
         for (int i = 0; i < ways.Length; i++)
@@ -237,7 +228,7 @@ internal sealed partial class HoneycombPanel : Canvas
         StackPanel look = Titled("Backdrop");
         (string Name, string Hint, Backdrop Choice)[] choices =
         [
-            ("Your own", "Clear: your own wallpaper", Backdrop.Clear),
+            ("Your own", "Clear: your own wallpaper", Backdrop.Plain),
             ("Cork", "A cork board behind the widgets", Backdrop.Cork),
             ("Morning Sky", "Daybreak behind the widgets: the sun rising over misty hills", Backdrop.MorningSky),
             ("Night Sky", "A night sky behind the widgets", Backdrop.NightSky),
@@ -245,7 +236,7 @@ internal sealed partial class HoneycombPanel : Canvas
         for (int i = 0; i < choices.Length; i++)
         {
             (string name, string hint, Backdrop choice) = choices[i];
-            look.Children.Add(Pill(name, hint, () => board.SetBackdrop(choice), board.Backdrop == choice));
+            look.Children.Add(Pill(name, hint, () => { board.SetBackdrop(choice); Refresh(); }, board.Backdrop == choice));
         }
         return look;
     }

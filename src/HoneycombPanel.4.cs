@@ -1,4 +1,3 @@
-using BravoTra.Themes;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -152,8 +151,8 @@ internal sealed partial class HoneycombPanel : Canvas
         // combs do not shift on hover.
         button.RenderTransformOrigin = new Point(0.5, 0.5);
         button.RenderTransform = lift;
-        button.MouseEnter += (_, _) => Lift(lift, sheen, true);
-        button.MouseLeave += (_, _) => Lift(lift, sheen, false);
+        button.MouseEnter += (_, _) => HoverRound(button, lift, sheen, true);
+        button.MouseLeave += (_, _) => HoverRound(button, lift, sheen, false);
         return button;
     }
 
@@ -277,8 +276,8 @@ internal sealed partial class HoneycombPanel : Canvas
 
         button.RenderTransformOrigin = new Point(0.5, 0.5);
         button.RenderTransform = lift;
-        button.MouseEnter += (_, _) => Lift(lift, sheen, true);
-        button.MouseLeave += (_, _) => Lift(lift, sheen, false);
+        button.MouseEnter += (_, _) => HoverCircle(lift, sheen, true);
+        button.MouseLeave += (_, _) => HoverCircle(lift, sheen, false);
 
         // The button takes over the cell's position, so read it before the cell is reset to 0,0
         // inside the button.
@@ -485,7 +484,7 @@ internal sealed partial class HoneycombPanel : Canvas
     private static readonly Dictionary<string, BitmapSource?> Decoded = new();
     private static readonly ControlTemplate Bare = MakeBare();
     private static readonly object CellButton = new();
-    private static readonly (int, int)[] PageCells = Cells().Where(c => c.Item1 >= 2).ToArray();
+    private static readonly (int Row, int Column)[] PageCells = Cells().Where(c => c.Item1 >= 2).ToArray();
 
     // Sparkles only run while the board is on screen.
     private void Watched(object sender, DependencyPropertyChangedEventArgs e)

@@ -36,7 +36,8 @@ internal sealed partial class HoneycombPanel : Canvas
         if (Tracking.Parse(amount.Text) is not { } value || value == 0)
         {
             amount.ToolTip = "Type a number, like 50 or -20.";
-            Theme.Paint(amount, Control.BorderBrushProperty, "SD.Problem");
+            // The box sits in the field Theme.Field made, whose border is the one that shows.
+            Theme.Paint((Border)amount.Parent, Border.BorderBrushProperty, "SD.Problem");
             return;
         }
 
@@ -235,7 +236,7 @@ internal sealed partial class HoneycombPanel : Canvas
     {
         Seasons.Next next = Seasons.After(today, null);
         // A count of 0 shows "Today", and larger counts are grouped, such as 1,234.
-        FrameworkElement count = BigNumber(next.Days == 0 ? "Today" : next.Days.ToString("N0", US));
+        FrameworkElement count = Title(next.Days == 0 ? "Today" : next.Days.ToString("N0", US));
         // Wording follows the count: 0 gives "Today it's the", 1 gives "1 day to the", and 5 gives
         // "5 days to the".
         string words = next.Days switch
@@ -244,14 +245,14 @@ internal sealed partial class HoneycombPanel : Canvas
             1 => "day to the",
             _ => "days to the"
         };
-        return Column([count, Caption(words, 0, 0), Headline(Seasons.Name(next.Marker), 15)]);
+        return Stack([count, Note(words, 0, 0), Heading(Seasons.Name(next.Marker), 15)]);
     }
 
     private static FrameworkElement DayOfYearCard(DateOnly today)
     {
         // For example, 2024 is a leap year, so the card reads "of 366 in 2024".
         int days = DateTime.IsLeapYear(today.Year) ? 366 : 365;
-        return Column([Caption("Day", 0, 0), BigNumber(today.DayOfYear.ToString(US)), Caption($"of {days} in {today.Year}", 0, 0)]);
+        return Stack([Note("Day", 0, 0), Title(today.DayOfYear.ToString(US)), Note($"of {days} in {today.Year}", 0, 0)]);
     }
 
     // A birthday on 29 February falls on the last day of February in other years.
@@ -268,9 +269,9 @@ internal sealed partial class HoneycombPanel : Canvas
         // instead of a count.
         int days = next.DayNumber - today.DayNumber;
         if (days != 0)
-            return Column([BigNumber(days.ToString("N0", US)), Caption(days == 1 ? "day to" : "days to", 0, 0), Headline("your birthday", 15)]);
+            return Stack([Title(days.ToString("N0", US)), Note(days == 1 ? "day to" : "days to", 0, 0), Heading("your birthday", 15)]);
 
-        return Column([Headline("Happy", 15), Headline("birthday!", 15)]);
+        return Stack([Heading("Happy", 15), Heading("birthday!", 15)]);
     }
 
     private static FrameworkElement MonthLeftCard(DateOnly today)
@@ -280,9 +281,9 @@ internal sealed partial class HoneycombPanel : Canvas
         int left = DateTime.DaysInMonth(today.Year, today.Month) - today.Day;
         string month = today.ToString("MMMM", US);
         if (left != 0)
-            return Column([BigNumber(left.ToString(US)), Caption(left == 1 ? "day left in" : "days left in", 0, 0), Headline(month, 15)]);
+            return Stack([Title(left.ToString(US)), Note(left == 1 ? "day left in" : "days left in", 0, 0), Heading(month, 15)]);
 
-        return Column([Headline("The last day", 15), Caption("of " + month, 0, 0)]);
+        return Stack([Heading("The last day", 15), Note("of " + month, 0, 0)]);
     }
 
     /// <summary>
@@ -303,6 +304,58 @@ internal sealed partial class HoneycombPanel : Canvas
     /// </summary>
     private static (string Name, int Streak) LongestStreak(IGrouping<string, Habit> habits, DateOnly today) =>
         (habits.First().Name, habits.Max(h => Tracking.Streak(h, today)));
+
+    /// <summary>
+    /// The date cells in the order they are filled: the four beside the weather that every panel
+    /// shows come first, then (0, 3), which stands in for the weather when there is none, and
+    /// (0, 2), which only the still panel shows.
+    /// </summary>
+    private static readonly (int Row, int Column)[] StillOrder = [(1, 0), (1, 2), (1, 3), (1, 4), (0, 3), (0, 2)];
+
+    /// <summary>
+    /// What the date cells hold, by cell: the season, your birthday, the countdowns coming, the
+    /// longest streaks, the day of the year and the days left in the month, as many as there are
+    /// cells. A cell with nothing left for it has no entry.
+    /// </summary>
+    private Dictionary<(int Row, int Column), FrameworkElement> StillFillers(DateOnly today)
+    {
+        Queue<Func<FrameworkElement>> spares = new();
+        spares.Enqueue(() => SeasonCard(today));
+        if (settings.Birthday is { } born)
+            spares.Enqueue(() => BirthdayCard(today, born));
+        // Soonest first.
+        foreach (Widget countdown in board.OnBoard.Where(w => Upcoming(w, today)).OrderBy(w => w.Date))
+        {
+            spares.Enqueue(() =>
+            {
+                int days = countdown.Date!.Value.DayNumber - today.DayNumber;
+                return Stack([Title(days == 0 ? "Today" : days.ToString("N0", US)),
+                    Note(days == 0 ? "it's" : days == 1 ? "day to" : "days to", 0, 0), Heading(Glance.Short(countdown.Text), 15)]);
+            });
+        }
+        // Habits of the same name on several cards count as one.
+        foreach ((string name, int streak) in board.OnBoard.Where(w => w.Kind == WidgetKind.Habits)
+            .SelectMany(w => w.Habits).GroupBy(h => h.Name).Select(habits => LongestStreak(habits, today))
+            .Where(longest => longest.Streak > 0).OrderByDescending(longest => longest.Streak).Take(MostStreaks))
+        {
+            spares.Enqueue(() => Stack([Title(streak.ToString("N0", US)),
+                Note(streak == 1 ? "day in a row of" : "days in a row of", 0, 0), Heading(name, 15)]));
+        }
+        spares.Enqueue(() => DayOfYearCard(today));
+        spares.Enqueue(() => MonthLeftCard(today));
+
+        Dictionary<(int Row, int Column), FrameworkElement> fillers = [];
+        foreach ((int Row, int Column) cell in StillOrder)
+        {
+            if (NextSpare(spares) is { } filler)
+                fillers[cell] = filler;
+        }
+        return fillers;
+    }
+
+    /// <summary>A date cell with what the fillers hold for it, or empty when they hold nothing.</summary>
+    private void StillCell(int row, int column, Dictionary<(int Row, int Column), FrameworkElement> fillers, bool picture) =>
+        Cell(row, column, row == 0 ? "SD.Header" : "SD.Surface", fillers.GetValueOrDefault((row, column)), picture);
 
     private void StartAdding(Quick kind)
     {

@@ -70,8 +70,9 @@ internal sealed partial class HoneycombPanel : Canvas
                 if (!at.HasValue)
                 {
                     time.ToolTip = "Write the time like 3:00 PM.";
-                    Theme.Paint(timeField, Border.BorderBrushProperty, "SD.Problem");
+                    // Focus first: taking focus repaints the field's border.
                     time.Focus();
+                    Theme.Paint(timeField, Border.BorderBrushProperty, "SD.Problem");
                     return;
                 }
             }

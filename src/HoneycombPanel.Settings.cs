@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using BravoTra.Diagnostics;
 using Path = System.Windows.Shapes.Path;
 
@@ -15,6 +16,36 @@ namespace SomedayDesk;
 /// the About cells, and the small controls they are built from.</summary>
 internal sealed partial class HoneycombPanel
 {
+    /// <summary>How long the look sliders wait, once they stop moving, before saving.</summary>
+    private static readonly TimeSpan LookSaveWait = TimeSpan.FromSeconds(1);
+
+    /// <summary>The Style tab, a cell each: the picture, the light and the dark colors, the backdrop, how the
+    /// board shows (three cells), your birthday and ZIP code, and how see-through the panel is with the glow
+    /// behind its words.</summary>
+    private void StyleCells(bool picture)
+    {
+        FrameworkElement[] pieces = [PicturePicker(), GemCell(false), GemCell(true), BackdropPicker()];
+        for (int i = 0; i < pieces.Length; i++)
+            Cell(PageCells[i].Row, PageCells[i].Column, "SD.Paper", pieces[i], picture, null, false);
+        BoardLooks(pieces.Length, picture);
+        Cell(PageCells[7].Row, PageCells[7].Column, "SD.Paper", BirthdayPicker(), picture, null, false);
+
+        // A change shows at once; the save waits until the sliders have been still a moment.
+        DispatcherTimer save = new() { Interval = LookSaveWait };
+        LookSliders sliders = new(this, save);
+        save.Tick += sliders.Saved;
+        StackPanel looks = Titled("See-through");
+        sliders.Add(looks, "See-through", LeastOpacity, 1, Solidness(), "clear", "solid",
+            "How much of your desktop shows through the panel", sliders.PanelOpacity);
+        StackPanel glow = Titled("Glow behind words");
+        glow.Margin = new Thickness(0, 8, 0, 0);
+        // Set before either slider can change, since the see-through slider moves the glow's.
+        sliders.Glow = sliders.Add(glow, "Glow behind words", 0, MostGlow, PlateOpacity(), "none", "most",
+            "How much the words glow, so they read over a picture", sliders.WordGlow);
+        looks.Children.Add(glow);
+        Cell(PageCells[8].Row, PageCells[8].Column, "SD.Paper", looks, picture, null, false);
+    }
+
     /// <summary>Your birthday and the ZIP code for the weather, each in its own field, both kept on this PC.</summary>
     private FrameworkElement BirthdayPicker()
     {
@@ -27,7 +58,7 @@ internal sealed partial class HoneycombPanel
         // With no birthday yet, the calendar opens thirty years back instead of on today.
         if (settings.Birthday is null) picker.DisplayDate = DateTime.Today.AddYears(-30);
         AutomationProperties.SetName(picker, "Your birthday");
-        picker.SelectedDateChanged += (_, _) => { SaveBirthday(); Redraw(); };
+        picker.SelectedDateChanged += (_, _) => { PickBirthday(picker); Refresh(); };
         Border box = Theme.Field(picker);
         box.HorizontalAlignment = HorizontalAlignment.Center;
         LookInk(box);
@@ -43,12 +74,12 @@ internal sealed partial class HoneycombPanel
         zipBox.HorizontalAlignment = HorizontalAlignment.Center;
         LookInk(zipBox);
         place.Children.Add(zipBox);
-        TextBlock note = Words("", Theme.Sans, 10.5, "SD.SoftInk", 4, pad: 0);
+        TextBlock note = Words("", Theme.Sans, 10.5, "SD.SoftInk", 4, bottom: 0);
         place.Children.Add(note);
-        zip.LostKeyboardFocus += (_, _) => SaveZip();
-        // Clearing focus raises LostKeyboardFocus too, so SaveZip runs twice on Return and has to
+        zip.LostKeyboardFocus += (_, _) => SetWeatherZip(zip, note);
+        // Clearing focus raises LostKeyboardFocus too, so SetWeatherZip runs twice on Return and has to
         // be harmless to repeat.
-        zip.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { SaveZip(); Keyboard.ClearFocus(); } };
+        zip.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { SetWeatherZip(zip, note); Keyboard.ClearFocus(); } };
         picking.Children.Add(place);
         picking.ToolTip = "Your birthday is for your sign and your numbers on Daily inspiration; "
             + "the ZIP code for the weather. Both are kept only on this PC.";
@@ -104,7 +135,7 @@ internal sealed partial class HoneycombPanel
             layout.Children.Add(pick);
         }
         panel.Children.Add(layout);
-        TextBlock chosenName = Words(settings.PanelPicture ?? "None", Theme.Display, 13.5, "SD.Ink", 2, pad: 0);
+        TextBlock chosenName = Words(settings.PanelPicture ?? "None", Theme.Display, 13.5, "SD.Ink", 2, bottom: 0);
         chosenName.FontStyle = FontStyles.Italic;
         panel.Children.Add(chosenName);
         return panel;
@@ -130,16 +161,16 @@ internal sealed partial class HoneycombPanel
     private void AboutCells(bool picture)
     {
         StackPanel name = new();
-        TextBlock nameText = Words("SomedayDesk", Theme.Title, 26, "SD.Ink", 0, pad: 0);
+        TextBlock nameText = Words("SomedayDesk", Theme.Title, 26, "SD.Ink", 0, bottom: 0);
         name.Children.Add(nameText);
-        name.Children.Add(Words($"Version {UpdateCheck.Running}", Theme.Sans, 12, "SD.Ink", 2, pad: 0));
-        TextBlock credit = Words("", Theme.Sans, 11, "SD.SoftInk", 4, pad: 0);
+        name.Children.Add(Words($"Version {UpdateCheck.Running}", Theme.Sans, 12, "SD.Ink", 2, bottom: 0));
+        TextBlock credit = Words("", Theme.Sans, 11, "SD.SoftInk", 4, bottom: 0);
         credit.Inlines.Add("by ");
         credit.Inlines.Add(Theme.OpenLink("Bluefern Studio", "Open Bluefern Studio's website in your browser",
-            "https://bluefern.example/"));
+            Theme.CompanyUrl));
         name.Children.Add(credit);
         // The privacy policy and the terms sit under all of it.
-        name.Children.Add(Theme.LegalLinks(Words("", Theme.Sans, 11, "SD.SoftInk", 4, pad: 0)));
+        name.Children.Add(Theme.LegalLinks(Words("", Theme.Sans, 11, "SD.SoftInk", 4, bottom: 0)));
         // The loading screen at start-up, off if it's in your way: a tick box like the others
         // below, carrying the setting the same instant it's clicked.
         CheckBox intro = Box("Play intro at start", settings.PlayIntro);
@@ -181,7 +212,7 @@ internal sealed partial class HoneycombPanel
             };
             gettingUpdates.Children.Add(check);
             gettingUpdates.Children.Add(Words("Asks our website now and then; sends nothing about you.", Theme.Sans, 10.5, "SD.SoftInk", 6));
-            Cell(updates.Item1, updates.Item2, "SD.Paper", gettingUpdates, picture, center: false);
+            Cell(updates.Item1, updates.Item2, "SD.Paper", gettingUpdates, picture, glow: false);
         }
         StackPanel crashes = Titled("Crash reports");
         // Not yet chosen shows as unticked.
@@ -190,27 +221,27 @@ internal sealed partial class HoneycombPanel
         autoSend.Click += (_, _) => CrashReporter.AutoSend = autoSend.IsChecked ?? false;
         crashes.Children.Add(autoSend);
         crashes.Children.Add(Words("Otherwise you're asked each time something goes wrong.", Theme.Sans, 10.5, "SD.SoftInk", 6));
-        Cell(crash.Item1, crash.Item2, "SD.Paper", crashes, picture, center: false);
+        Cell(crash.Item1, crash.Item2, "SD.Paper", crashes, picture, glow: false);
         StackPanel supports = Titled("Support");
         supports.Children.Add(Pill("Send logs...", "Send SomedayDesk's log to Bluefern Studio, to help with a problem",
             async () => await app.SendLogs()));
         supports.Children.Add(Pill("Open log folder", "Show the log files in File Explorer", app.OpenLogs));
-        Cell(support.Item1, support.Item2, "SD.Paper", supports, picture, center: false);
+        Cell(support.Item1, support.Item2, "SD.Paper", supports, picture, glow: false);
         // New here: redo the small tour, for anyone who dismissed it.
         StackPanel newHere = Titled("New here?");
         newHere.Children.Add(Pill("Show me around",
             "The short tour of adding a goal and a habit, from the start", app.Tour));
         newHere.Children.Add(Pill("Read the guide",
             "Open SomedayDesk's guide in your browser: how to use it, every setting, and answers",
-            () => Theme.OpenAddress("https://bluefern.example/somedaydesk/guide/")));
-        Cell(tour.Item1, tour.Item2, "SD.Paper", newHere, picture, center: false);
+            () => Theme.OpenAddress(Theme.GuideUrl)));
+        Cell(tour.Item1, tour.Item2, "SD.Paper", newHere, picture, glow: false);
         Cell(creditCell.Item1, creditCell.Item2, "SD.Paper", Theme.FontCredit(
             Words("", Theme.Sans, 10.5, "SD.SoftInk")), picture);
         StackPanel quit = Titled("Quit");
         quit.Children.Add(Words("Closing the panel leaves the board on your desktop. Quit takes it off too.", Theme.Sans, 10.5, "SD.SoftInk", 0, 6));
         quit.Children.Add(Pill("Quit SomedayDesk", "Close the panel and take the board off the desktop", app.Quit));
         (int, int) quitCell = PageCells[^1];
-        Cell(quitCell.Item1, quitCell.Item2, "SD.Paper", quit, picture, center: false);
+        Cell(quitCell.Item1, quitCell.Item2, "SD.Paper", quit, picture, glow: false);
     }
 
     /// <summary>A tick box with its words as the label, wrapped to a button's width and centered in its cell.</summary>
@@ -264,7 +295,7 @@ internal sealed partial class HoneycombPanel
         Button more = Theme.GlyphButton("\uE76C", "More");
         more.IsEnabled = page < pageCount - 1;
         more.Click += (_, _) => { turn(page + 1); Refresh(); };
-        TextBlock where = Words($"{page + 1} of {pageCount}", Theme.Sans, 12.5, "SD.Ink", 0, pad: 0);
+        TextBlock where = Words($"{page + 1} of {pageCount}", Theme.Sans, 12.5, "SD.Ink", 0, bottom: 0);
         where.VerticalAlignment = VerticalAlignment.Center;
         where.Margin = new Thickness(8, 0, 8, 0);
         turner.Children.Add(back);
@@ -342,7 +373,7 @@ internal sealed partial class HoneycombPanel
             gems.Children.Add(gem);
         }
         cell.Children.Add(gems);
-        TextBlock chosenName = Words(chosen, Theme.Display, 13.5, "SD.Ink", 2, pad: 0);
+        TextBlock chosenName = Words(chosen, Theme.Display, 13.5, "SD.Ink", 2, bottom: 0);
         chosenName.FontStyle = FontStyles.Italic;
         cell.Children.Add(chosenName);
         return cell;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -100,7 +101,7 @@ internal sealed partial class HoneycombPanel : Canvas
         board.ShelfChanged += () => Dispatcher.BeginInvoke(Refresh);
         sparkleTimer.Tick += (_, _) => Sparkle();
         twinkle.Tick += (_, _) => Twinkle();
-        IsVisibleChanged += OnVisibleChanged;
+        IsVisibleChanged += Watched;
     }
     #region Sparkles
 
@@ -183,7 +184,7 @@ internal sealed partial class HoneycombPanel : Canvas
 
     static Point At(int row, int column) => Comb.At(row, column);
 
-    static IEnumerable<(int, int)> Cells() => Comb.PanelCells();
+    static IEnumerable<(int Row, int Column)> Cells() => Comb.PanelCells();
 
     static Geometry Outline(Point middle) => Comb.Outline(middle, 0, null);
 
@@ -543,5 +544,41 @@ internal sealed partial class HoneycombPanel : Canvas
         }
         // The timer stops when no stars remain, and Sparkle starts it again.
         if (twinkling.Count == 0) twinkle.Stop();
+    }
+
+    /// <summary>
+    /// The greeting PanelWindow keeps, bound to it, so the words change when the part of the day
+    /// does.
+    /// </summary>
+    private TextBlock Greeting(double size)
+    {
+        var words = Words("", Theme.Display, size, "SD.SoftInk");
+        words.SetBinding(TextBlock.TextProperty, new Binding(nameof(TextBlock.Text)) { Source = greetingSource });
+        return words;
+    }
+
+    /// <summary>
+    /// The weather now: the sky drawn above it when asked, the temperature, the conditions, the
+    /// high and the low, and any rain, snow or storms coming.
+    /// </summary>
+    private static FrameworkElement WeatherLines(Weather.Now now, bool drawn)
+    {
+        var lines = new StackPanel();
+        if (drawn)
+        {
+            var sky = WeatherArt.Draw(now.Sky, now.Day);
+            sky.HorizontalAlignment = HorizontalAlignment.Center;
+            lines.Children.Add(sky);
+        }
+        lines.Children.Add(Heading(now.Temperature.ToString(US) + "°", 26));
+        lines.Children.Add(Note(now.Conditions));
+        // A reading taken in the evening has a low and no high; either one alone is shown.
+        string?[] range = [now.High is { } high ? "High " + high.ToString(US) + "°" : null,
+            now.Low is { } low ? "Low " + low.ToString(US) + "°" : null];
+        if (range.Any(part => part is not null))
+            lines.Children.Add(Note(string.Join(" · ", range.OfType<string>()), 2));
+        if (now.Coming is { } coming)
+            lines.Children.Add(Note(coming, 2));
+        return lines;
     }
 }

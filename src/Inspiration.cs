@@ -184,7 +184,7 @@ static class Inspiration
 
     /// <summary>What is kept of a day: its words, with their source or the
     /// answer written to them, when there is one.</summary>
-    public static string ToKeep(Day day, string answer) =>
+    public static string ToKeep(Day day, string? answer) =>
         day.Reference is not null ? $"{day.Words}\n— {day.Reference}"
         : day.Author is not null ? $"{day.Words}\n— {day.Author}"
         : string.IsNullOrWhiteSpace(answer) ? day.Words ?? ""

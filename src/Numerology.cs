@@ -125,7 +125,7 @@ static class Numerology
     /// alone.
     /// </summary>
     public static NumberCard CardFor(
-        int turn, DateOnly day, DateOnly? birthday, IReadOnlyList<string> goals)
+        int turn, DateOnly day, DateOnly? birthday, IReadOnlyList<string>? goals)
     {
         // A birthday gives the Life Path, which can be 11, 22 or 33. Without one, the universal
         // day is always 1 to 9. With a birthday the number does not change from day to day, so
@@ -140,7 +140,7 @@ static class Numerology
     }
 
     public readonly record struct NumberCard(
-        int Number, string Name, bool Yours, Strengths.Strength Strength, string Line, string Goal);
+        int Number, string Name, bool Yours, Strengths.Strength Strength, string Line, string? Goal);
 
     /// <summary>
     /// Today, as the numbers read it.

@@ -29,8 +29,15 @@ namespace SomedayDesk;
 /// </summary>
 internal static class Outlooks
 {
-    private const string Week2At = "https://ftp.cpc.ncep.noaa.gov/GIS/us_tempprcpfcst/";
-    private const string SeasonAt = "https://www.cpc.ncep.noaa.gov/products/predictions/90day/";
+    private static string Week2At = "https://ftp.cpc.ncep.noaa.gov/GIS/us_tempprcpfcst/";
+    private static string SeasonAt = "https://www.cpc.ncep.noaa.gov/products/predictions/90day/";
+
+    /// <summary>Points both NOAA addresses at one server standing in for them (--outlook-service), which
+    /// serves the week-two and the seasonal files side by side.</summary>
+    internal static string Service
+    {
+        set => Week2At = SeasonAt = value.TrimEnd('/') + "/";
+    }
 
     /// <summary>
     /// This is raised after RefreshAsync's awaits. A caller on the UI thread gets it there.
@@ -72,6 +79,9 @@ internal static class Outlooks
     private static IReadOnlyList<Outlook> seasons = [];
     private static readonly CultureInfo US = CultureInfo.GetCultureInfo("en-US");
     private static bool busy;
+
+    /// <summary>Whether a refresh is under way; a call made meanwhile is dropped.</summary>
+    public static bool Busy => busy;
 
     /// <summary>
     /// With DTDs prohibited, a map carrying a DOCTYPE fails to load with XmlException. Read logs

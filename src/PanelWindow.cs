@@ -91,6 +91,11 @@ internal sealed class PanelWindow : Window
     /// </summary>
     private readonly List<Reminder> waiting = new List<Reminder>();
     /// <summary>
+    /// When each waiting reminder last fired. A snoozed one can fire after its time's grace is
+    /// over, so its alert stays for the grace from that moment.
+    /// </summary>
+    private readonly Dictionary<Reminder, DateTime> firedAt = new Dictionary<Reminder, DateTime>();
+    /// <summary>
     /// Null until the first reminder tick, which only records the text and does not refresh.
     /// </summary>
     private string comingUpShown;
@@ -152,6 +157,8 @@ internal sealed class PanelWindow : Window
         // honeycomb is assigned only further down; ?. covers a change raised before then.
         board.ScreensChanged += () => honeycomb?.Refresh();
         updates = new UpdateCheck(settings.CheckForUpdates, ArgumentAfter("--update-service"));
+        if (ArgumentAfter("--weather-service") is string weatherService) Weather.Service = weatherService;
+        if (ArgumentAfter("--outlook-service") is string outlookService) Outlooks.Service = outlookService;
 
         Title = "SomedayDesk";
         WindowStyle = WindowStyle.None;
@@ -897,7 +904,7 @@ internal sealed class PanelWindow : Window
         {
             UpdateCheck.Status.Available => $"SomedayDesk v{updates.Newest} is out; this is {version}. Click to open SomedayDesk's page and download it. Installing it keeps your board.",
             UpdateCheck.Status.Latest => $"SomedayDesk {version} is the newest version.{checkedNote} Click to check again.",
-            UpdateCheck.Status.Checking => "Asking updates.someday.example whether there's a newer SomedayDesk...",
+            UpdateCheck.Status.Checking => $"Asking {(Uri.TryCreate(ArgumentAfter("--update-service") ?? UpdateCheck.VersionUrl, UriKind.Absolute, out Uri asked) ? asked.Host : "the update service")} whether there's a newer SomedayDesk...",
             UpdateCheck.Status.NotYet => "SomedayDesk " + version + ". It will look for a newer version in a moment. Click to check now.",
             UpdateCheck.Status.Unknown => $"SomedayDesk {version}. Couldn't check for a newer version: {updates.Problem}.{checkedNote} Click to try again.",
             UpdateCheck.Status.Off => "SomedayDesk " + version + ". Looking for new versions is off (About). Click to check once now.",
@@ -1103,6 +1110,7 @@ internal sealed class PanelWindow : Window
                 if (Reminders.Due(reminder, now) is not DateTime due) continue;
                 reminder.RemindedFor = due;
                 reminder.Snoozed = null;
+                firedAt[reminder] = now;
                 reminded = true;
                 // Remove then Add moves a reminder that fires again to the end, so the alert keeps
                 // showing the one that came due first.
@@ -1118,12 +1126,14 @@ internal sealed class PanelWindow : Window
 
         HashSet<Reminder> all = lists.SelectMany(c => c.Reminders).ToHashSet();
         // A reminder stays waiting only while it is still in some list, has a time, is not past
-        // that time plus Reminders.Grace, and is not snoozed into the future. Snoozing removes it
-        // here until Due returns it again.
+        // that time, or the moment it fired if later, plus Reminders.Grace, and is not snoozed
+        // into the future. Snoozing removes it here until Due returns it again.
         waiting.RemoveAll(r =>
         {
-            if (all.Contains(r) && r.At is DateTime at && !(now > at + Reminders.Grace))
+            if (all.Contains(r) && r.At is DateTime at
+                && !(now > (firedAt.GetValueOrDefault(r) is var fired && fired > at ? fired : at) + Reminders.Grace))
                 return r.Snoozed is DateTime snoozed && snoozed > now;
+            firedAt.Remove(r);
             return true;
         });
 
@@ -1230,6 +1240,8 @@ internal sealed class PanelWindow : Window
         // Outlooks are fetched again on a rebuild only when the place or the wanted views have
         // changed.
         if (onlyIfChanged && wanted == outlooksWanted) return;
+        // Outlooks drops a call while it is busy, so the wishes are recorded only when it takes them.
+        if (Outlooks.Busy) return;
         outlooksWanted = wanted;
         Outlooks.RefreshAsync(wanted.Item1, wanted.Item2, wanted.Item3);
     }

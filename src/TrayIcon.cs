@@ -45,8 +45,9 @@ namespace SomedayDesk
         private void Add()
         {
             var data = Data(Flag.Message | Flag.Icon | Flag.Tip | Flag.ShowTip);
-            // Note and Dispose only act once this has succeeded.
-            added = Shell_NotifyIcon(Notify.Add, ref data);
+            // Note and Dispose only act once this has succeeded. On TaskbarCreated the icon may
+            // still be there, so a failed add is followed by a modify of the existing one.
+            added = Shell_NotifyIcon(Notify.Add, ref data) || Shell_NotifyIcon(Notify.Modify, ref data);
 
             // Version 4 is what gives the callback its shape: the button in the message's
             // low word, the position where it was said.

@@ -45,10 +45,10 @@ internal sealed class UpdateCheck
     }
 
     /// <summary>
-    /// Every and FirstLook are static, so they already hold their values when this instance's
-    /// fields are built.
+    /// The timers are made in Start, so an instance that only checks when asked needs no
+    /// dispatcher.
     /// </summary>
-    private readonly DispatcherTimer timer = new() { Interval = Every };
+    private DispatcherTimer? timer;
 
     /// <summary>
     /// The version this copy was built as, cut to three parts (see <see cref="Trim"/>).
@@ -57,7 +57,7 @@ internal sealed class UpdateCheck
 
     private readonly string versionUrl;
 
-    private readonly DispatcherTimer first = new() { Interval = FirstLook };
+    private DispatcherTimer? first;
     /// <summary>
     /// A DispatcherTimer ticks on the dispatcher thread, so this flag alone keeps a tick from
     /// starting a second request while one is still awaited.
@@ -110,10 +110,6 @@ internal sealed class UpdateCheck
         this.enabled = enabled && IsOffered;
         this.versionUrl = versionUrl ?? VersionUrl;
         State = !IsOffered ? Status.Store : enabled ? Status.NotYet : Status.Off;
-
-        // The first timer stops itself, so it fires once. The 6-hour timer keeps going.
-        first.Tick += async (_, _) => { first.Stop(); await CheckAsync();          };
-        timer.Tick += async (_, _) =>                       await CheckAsync();
     }
 
     /// <summary>The result, whenever it is. The settings button redraws on this.</summary>
@@ -123,6 +119,11 @@ internal sealed class UpdateCheck
     public void Start()
     {
         if (!IsOffered) return;
+        timer = new DispatcherTimer { Interval = Every };
+        first = new DispatcherTimer { Interval = FirstLook };
+        // The first timer stops itself, so it fires once. The 6-hour timer keeps going.
+        first.Tick += async (_, _) => { first.Stop(); await CheckAsync();          };
+        timer.Tick += async (_, _) =>                       await CheckAsync();
         // This starts even when Auto is off. Its ticks then only report Off, and turning Auto on
         // later needs no restart.
         timer.Start();
@@ -131,8 +132,8 @@ internal sealed class UpdateCheck
 
     public void Stop()
     {
-        first.Stop();
-        timer.Stop();
+        first?.Stop();
+        timer?.Stop();
     }
 
     /// <summary>Turn automatic checks on or off (the settings checkbox).</summary>
@@ -268,7 +269,7 @@ internal sealed class UpdateCheck
             var length = 0;
             return GetCurrentPackageFullName(ref length, null) != 15700;
         }
-        catch (EntryPointNotFoundException)
+        catch (Exception error) when (error is EntryPointNotFoundException or DllNotFoundException)
         {
             return false;   // not Windows (tests), so not a package
         }

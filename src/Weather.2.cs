@@ -234,7 +234,7 @@ internal static class Weather
             {
                 // The first sight of this ZIP: weather.gov answers the ZIP code's coordinates with the URLs of
                 // the forecasts for the grid it's inside.
-                string downloaded = await Get(FormattableString.Invariant($"https://api.weather.gov/points/{Where(place)}"));
+                string downloaded = await Get(FormattableString.Invariant($"{Service}points/{Where(place)}"));
                 grid = ReadPoint(downloaded);
                 // Only a points reply that passes ReadPoint is kept, so one that fails is asked
                 // for again on the next refresh.
@@ -314,7 +314,14 @@ internal static class Weather
         return (forecast, hourly);
     }
 
-    private const string Service = "https://api.weather.gov/";
+    /// <summary>The address of api.weather.gov, or of a server standing in for it (--weather-service).</summary>
+    internal static string Service
+    {
+        get => service;
+        // A base given without its closing slash gets one, so the paths join onto it.
+        set => service = value.TrimEnd('/') + "/";
+    }
+    private static string service = "https://api.weather.gov/";
 
     /// <summary>The current conditions: the first hour not yet over, the next high and low, and any precipitation
     /// likely in the next three periods.</summary>
@@ -403,7 +410,7 @@ internal static class Weather
         foreach (var period in words.RootElement.GetProperty("properties").GetProperty("periods").EnumerateArray())
         {
             var starts = DateTimeOffset.Parse(period.GetProperty("startTime").GetString()!, CultureInfo.InvariantCulture).LocalDateTime;
-            // A night period that starts before six in the morning belongs to the day before.
+            // A period belongs to the day it starts on, so the Overnight period after midnight joins today.
             var date = DateOnly.FromDateTime(starts.Hour < 6 && !period.GetProperty("isDaytime").GetBoolean() ? starts.AddDays(-1) : starts);
             int temperature = Fahrenheit(period);
             int chance = Chance(period);

@@ -31,12 +31,12 @@ internal static class WeatherArt
             IsHitTestVisible = false,
         };
 
-        // Every sky but Clear gets a cloud, so FewClouds draws both a sun or moon and a cloud.
+        // Every sky but Clear gets a cloud, so PartlyCloudy draws both a sun or moon and a cloud.
         bool cloudy = sky != Weather.Sky.Clear;
 
         // The sun or moon is added before the cloud, so the cloud always paints over it. For
-        // FewClouds it is smaller and moved up-left to (17, 13) so it peeks out from behind.
-        if (sky == Weather.Sky.Clear || sky == Weather.Sky.FewClouds)
+        // PartlyCloudy it is smaller and moved up-left to (17, 13) so it peeks out from behind.
+        if (sky == Weather.Sky.Clear || sky == Weather.Sky.PartlyCloudy)
         {
             double r = sky == Weather.Sky.Clear ? 13 : 10;
             Point mid = sky == Weather.Sky.Clear
@@ -73,7 +73,7 @@ internal static class WeatherArt
             or Weather.Sky.Storm or Weather.Sky.Fog;
         CloudAt(art, new Point(27, low ? 15 : 22), color);
 
-        // Cloudy and FewClouds match no case and draw the cloud alone.
+        // Cloudy and PartlyCloudy match no case and draw the cloud alone.
         switch (sky)
         {
             case Weather.Sky.Rain:

@@ -72,7 +72,7 @@ sealed class AdComb : Window
         // for the drop shadow.
         face = new Grid { Width = Comb.Width, Height = Comb.Height, Margin = new Thickness(Room) };
         Content = face;
-        mover.Tick += (_, _) => Update(moveOn: true);
+        mover.Tick += (_, _) => Update(moveOn: player is null);
         adFree.Changed += () => Dispatcher.BeginInvoke(() => Update(moveOn: true), DispatcherPriority.Background);
         // The first update is deferred until the window is fully built.
         Dispatcher.BeginInvoke(() => Update(moveOn: true), DispatcherPriority.Background);
@@ -173,7 +173,7 @@ sealed class AdComb : Window
         // device pixels. At scale 1.5 that is 27, so the face's corner lands on the cell's corner.
         var gap = (int)Math.Round(Room * scale);    // the card's own face starts this far in
         Native.SetWindowPos(handle, IntPtr.Zero, (int)x - gap, (int)y - gap, 0, 0,
-            Native.SwpNoSize | Native.SwpNoZOrder | Native.SwpNoActivate);
+            Native.SWP_NOSIZE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE);
         player?.Follow();
     }
 
@@ -275,7 +275,7 @@ sealed class AdComb : Window
         // Showing the player can put it above the card. Inserting after IntPtr.Zero puts the card
         // back at the top without moving, resizing or activating it.
         Native.SetWindowPos(new System.Windows.Interop.WindowInteropHelper(this).Handle, IntPtr.Zero, 0, 0, 0, 0,
-            Native.SwpNoMove | Native.SwpNoSize | Native.SwpNoActivate);   // lift the card back on top
+            Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);   // lift the card back on top
     }
 
     // Only lit while the card is showing.

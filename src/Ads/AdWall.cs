@@ -89,8 +89,8 @@ internal sealed class AdWall : Window
         var cells = new GeometryGroup { FillRule = FillRule.Nonzero };
         foreach (var (row, slot) in Comb.PanelCells().Where(c
             => c.Row >= FirstRow && c.Row < FirstRow + Rows
-            && (skip is not { } s || c.Row != s.Row || c.Slot != s.Slot)))
-            cells.Children.Add(Comb.Outline(Comb.At(row, slot) - top));
+            && (skip is not { } s || c.Row != s.Row || c.Column != s.Slot)))
+            cells.Children.Add(Comb.Outline((Point)(Comb.At(row, slot) - top)));
         cells.Freeze();
 
         // Manual, so Play, Pause and Stop in code control the clip; it stays invisible until the

@@ -93,6 +93,8 @@ internal sealed class AdFree
 
     private void Set(bool removed)
     {
+        // "--ads" holds after a purchase in the same run too.
+        removed &= !forced;
         bool first = !answered;
         answered = true;
         // Removed starts true, so a first answer of true changes nothing but must still raise

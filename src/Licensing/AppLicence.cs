@@ -187,7 +187,7 @@ oN1pSF12lbuS/xWAmydrxra2OQvz1SnMmP0TMuPNXtIRm9y9PKDNFBAQb40AfofD
             using RegistryKey? cryptography = root.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             name = cryptography?.GetValue("MachineGuid") as string;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException or PlatformNotSupportedException) { }
         // The prefix makes the hash specific to this app. The first 16 of SHA-256's 32 bytes give
         // 32 lowercase hex characters. Without MachineGuid, renaming the PC changes the id and the
         // stored licence stops matching.

@@ -20,16 +20,20 @@ public static class AppLog
 
     static string Today => Path.Combine(Folder, $"{DateTime.Now:yyyy-MM-dd}.log");
 
+    /// <summary>Starts the log in the given folder, before anything is written.</summary>
     public static void Init(string folder)
     {
         BaseFolder = folder;
         try { Directory.CreateDirectory(Folder); } catch (Exception) { }
     }
 
+    /// <summary>Writes what the person did or what the program is doing.</summary>
     public static void Info(string message) => Write("INFO", message, null);
 
+    /// <summary>Writes something that went wrong and was got round, with its error when there is one.</summary>
     public static void Warn(string message, Exception? exception = null) => Write("WARN", message, exception);
 
+    /// <summary>Writes an error the program couldn't get round.</summary>
     public static void Error(string message, Exception exception) => Write("ERROR", message, exception);
 
     /// <summary>The last lines of today's log, for a crash report.</summary>
@@ -50,10 +54,10 @@ public static class AppLog
 
     static void Write(string level, string message, Exception? exception)
     {
-        var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} [{Environment.CurrentManagedThreadId}] {message}"
-            + (exception is null ? "" : Environment.NewLine + exception) + Environment.NewLine;
         try
         {
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} [{Environment.CurrentManagedThreadId}] {message}"
+                + (exception is null ? "" : Environment.NewLine + exception) + Environment.NewLine;
             lock (Gate)
             {
                 Directory.CreateDirectory(Folder);

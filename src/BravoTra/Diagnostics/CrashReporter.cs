@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -42,7 +43,7 @@ public static class CrashReporter
     public static string Version { get; private set; } = "";
 
     /// <summary>Draws the dialog for an answer.</summary>
-    public static Func<CrashPrompt, CrashAnswer>? Ask { get; set; }
+    public static Func<CrashPrompt, CrashAnswer?>? Ask { get; set; }
 
     /// <summary>Saves settings when the app is about to close on its own.</summary>
     public static Action? BeforeClose { get; set; }
@@ -253,7 +254,7 @@ public static class CrashReporter
             Version = Version,
             Platform = Platform,
             Kind = kind,
-            OccurredAt = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"),
+            OccurredAt = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture),
             Os = OsText(),
             Runtime = RuntimeInformation.FrameworkDescription,
             InstallId = _settings.InstallId,
@@ -353,9 +354,15 @@ public static class CrashReporter
                 string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
-                    using var doc = JsonDocument.Parse(body);
-                    int id = doc.RootElement.TryGetProperty("id", out var idEl)
-                             && idEl.TryGetInt32(out int n) ? n : 0;
+                    int id = 0;
+                    try
+                    {
+                        using var doc = JsonDocument.Parse(body);
+                        if (doc.RootElement.ValueKind == JsonValueKind.Object
+                            && doc.RootElement.TryGetProperty("id", out var idEl)
+                            && idEl.TryGetInt32(out int n)) id = n;
+                    }
+                    catch (JsonException) { }
                     AppLog.Info($"Report sent (#{id})");
                     return new SendResult(true, id);
                 }
@@ -364,8 +371,7 @@ public static class CrashReporter
                 {
                     // The log is cut to its last 50 lines and sent once more. This changes the
                     // report object, not the saved file.
-                    report.Log = string.Join(Environment.NewLine,
-                                             report.Log.Split('\n').TakeLast(50));
+                    report.Log = string.Join('\n', report.Log.Split('\n').TakeLast(50));
                     continue;
                 }
                 // Only a 400 counts as done. Any other refusal is kept for a later start.
