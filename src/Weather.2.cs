@@ -411,7 +411,7 @@ internal static class Weather
         {
             var starts = DateTimeOffset.Parse(period.GetProperty("startTime").GetString()!, CultureInfo.InvariantCulture).LocalDateTime;
             // A period belongs to the day it starts on, so the Overnight period after midnight joins today.
-            var date = DateOnly.FromDateTime(starts.Hour < 6 && !period.GetProperty("isDaytime").GetBoolean() ? starts.AddDays(-1) : starts);
+            var date = DateOnly.FromDateTime(starts);
             int temperature = Fahrenheit(period);
             int chance = Chance(period);
             string words1 = period.GetProperty("shortForecast").GetString() ?? "";
