@@ -18,7 +18,7 @@ public static class AppLog
     /// <summary>Where the log files are.</summary>
     public static string Folder => Path.Combine(BaseFolder, "Logs");
 
-    static string Today => Path.Combine(Folder, $"{DateTime.Now:yyyy-MM-dd}.log");
+    static string Today => Path.Combine(Folder, DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".log");
 
     /// <summary>Starts the log in the given folder, before anything is written.</summary>
     public static void Init(string folder)
