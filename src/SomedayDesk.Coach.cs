@@ -1,14 +1,14 @@
 namespace SomedayDesk;
 
+/// <summary>The tour's steps in order; the first is 0, since Coach never sets it.</summary>
+enum CoachStep { AddGoal, SeeGoal, AddHabit, CheckHabit, MoveCard, Done, Over }
+
 /// <summary>
 /// The first-run tour: five steps that follow the user's own actions. A goal, a look at it on
 /// the desktop, a habit, a habit checked off, and the gesture that pins a card. Then a quiet
 /// sign that they are on their own. Each step advances when I can tell the thing happened, or
 /// once it has been up long enough.
 /// </summary>
-/// <summary>The tour's steps in order; the first is 0, since Coach never sets it.</summary>
-enum CoachStep { AddGoal, SeeGoal, AddHabit, CheckHabit, MoveCard, Done, Over }
-
 readonly record struct CoachState(int Goals, int Habits, int DoneToday, bool Unpinned, bool CardOnBoard, bool Busy);
 
 /// <summary>
