@@ -252,7 +252,7 @@ internal sealed partial class HoneycombPanel
     };
 
     /// A five-pointed star, point straight up, centered on the given middle.
-    private static Geometry Star(Point middle, double radius)
+    internal static Geometry Star(Point middle, double radius)
     {
         PathFigure figure = new() { IsClosed = true };
         for (int point = 0; point < 10; point++)

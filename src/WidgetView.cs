@@ -118,7 +118,7 @@ internal sealed class WidgetView : Canvas
         Sheet(Theme.CardPaper);
         Grid seal = new() { Width = 34, Height = 34, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
         seal.Children.Add(new Ellipse { StrokeThickness = 2 }.Paint(Shape.FillProperty, Theme.FieldBack).Paint(Shape.StrokeProperty, Theme.Gold));
-        seal.Children.Add(new Path { Data = Star(new Point(17, 18), 10), StrokeThickness = 1.5, StrokeLineJoin = PenLineJoin.Round }
+        seal.Children.Add(new Path { Data = HoneycombPanel.Star(new Point(17, 18), 10), StrokeThickness = 1.5, StrokeLineJoin = PenLineJoin.Round }
             .Paint(Shape.StrokeProperty, Theme.Gold));
         var goal = Words(Widget.Text, Theme.Display, 16, Theme.Ink);
         goal.MaxHeight = 66;
@@ -570,21 +570,6 @@ internal sealed class WidgetView : Canvas
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         title.ToolTip = words;
         return title;
-    }
-
-    /// <summary>A five-pointed star around <paramref name="middle"/>, its points <paramref name="radius"/> out.</summary>
-    static Geometry Star(Point middle, double radius)
-    {
-        PathFigure figure = new() { IsClosed = true };
-        for (int i = 0; i < 10; i++)
-        {
-            // Points and notches take turns, 36° apart, the first straight up.
-            double angle = -Math.PI / 2 + i * Math.PI / 5, reach = i % 2 == 0 ? radius : radius * 0.45;
-            Point point = new(middle.X + reach * Math.Cos(angle), middle.Y + reach * Math.Sin(angle));
-            if (i == 0) figure.StartPoint = point;
-            else figure.Segments.Add(new LineSegment(point, true));
-        }
-        return new PathGeometry([figure]);
     }
 
     /// <summary>A loose card: its edit border, and the pencil that opens the editor.</summary>
