@@ -794,6 +794,8 @@ sealed class Board
     {
         AppLog.Info($"Put a {widget.Kind} back from the shelf");
         widget.OnShelf = false;
+        widget.Reached = false;
+        widget.ReachedOn = null;
         Saved();
         ShelfChanged?.Invoke();
         // A card put back is meant to be seen: a hidden board comes back.

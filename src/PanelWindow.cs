@@ -388,7 +388,7 @@ internal sealed class PanelWindow : Window
         // Walk up from the clicked element. A press on a slider or inside one must not start a
         // window drag.
         for (var element = e.OriginalSource as DependencyObject; element != null;
-             element = VisualTreeHelper.GetParent(element) ?? LogicalTreeHelper.GetParent(element))
+             element = element is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element))
         {
             if (element is Slider) return;
         }
@@ -904,7 +904,7 @@ internal sealed class PanelWindow : Window
         {
             UpdateCheck.Status.Available => $"SomedayDesk v{updates.Newest} is out; this is {version}. Click to open SomedayDesk's page and download it. Installing it keeps your board.",
             UpdateCheck.Status.Latest => $"SomedayDesk {version} is the newest version.{checkedNote} Click to check again.",
-            UpdateCheck.Status.Checking => $"Asking {(Uri.TryCreate(ArgumentAfter("--update-service") ?? UpdateCheck.VersionUrl, UriKind.Absolute, out Uri asked) ? asked.Host : "the update service")} whether there's a newer SomedayDesk...",
+            UpdateCheck.Status.Checking => "Asking updates.someday.example whether there's a newer SomedayDesk...",
             UpdateCheck.Status.NotYet => "SomedayDesk " + version + ". It will look for a newer version in a moment. Click to check now.",
             UpdateCheck.Status.Unknown => $"SomedayDesk {version}. Couldn't check for a newer version: {updates.Problem}.{checkedNote} Click to try again.",
             UpdateCheck.Status.Off => "SomedayDesk " + version + ". Looking for new versions is off (About). Click to check once now.",

@@ -294,8 +294,9 @@ internal static class Theme
         double s = size;
         // Invariant formatting keeps the decimal point a dot. Under a culture that writes "0,5",
         // the commas would run into the coordinate separators and the path would not parse.
-        Geometry blade = Geometry.Parse(FormattableString.Invariant(
-            $"M 0,0 C {s * 0.28},{-s * 0.34} {s * 0.72},{-s * 0.32} {s},0 C {s * 0.72},{s * 0.32} {s * 0.28},{s * 0.34} 0,0 Z"));
+        Geometry blade = Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"M 0,0 C {s * 0.28},{-s * 0.34} {s * 0.72},{-s * 0.32} {s},0 " +
+            $"C {s * 0.72},{s * 0.32} {s * 0.28},{s * 0.34} 0,0 Z"));
         // The midrib is cut out of the blade rather than stroked along it.
         RectangleGeometry rib = new RectangleGeometry(new Rect(s * 0.12, -0.45, s * 0.7, 0.9));
         CombinedGeometry leaf = new CombinedGeometry(GeometryCombineMode.Exclude, blade, rib);

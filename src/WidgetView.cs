@@ -266,7 +266,7 @@ internal sealed class WidgetView : Canvas
         string zip = board.WeatherZip;
         if (string.IsNullOrEmpty(zip))
         {
-            column.Children.Add(Note("Type your ZIP code in the panel's Style tab."));
+            column.Children.Add(HoneycombPanel.Note("Type your ZIP code in the panel's Style tab."));
             return column;
         }
         var place = Weather.Place(zip);
@@ -274,7 +274,7 @@ internal sealed class WidgetView : Canvas
         switch (Widget.View)
         {
             case WeatherView.Hours or WeatherView.Week when forecast is null:
-                column.Children.Add(Note("The forecast hasn't come in yet."));
+                column.Children.Add(HoneycombPanel.Note("The forecast hasn't come in yet."));
                 break;
             case WeatherView.Hours:
                 StackPanel hours = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
@@ -316,32 +316,32 @@ internal sealed class WidgetView : Canvas
                 break;
             case WeatherView.Outlook:
                 if (Outlooks.Week2For(place) is { } week2) Leanings(column, week2);
-                else column.Children.Add(Note("NOAA's outlook hasn't come in yet."));
+                else column.Children.Add(HoneycombPanel.Note("NOAA's outlook hasn't come in yet."));
                 break;
             case WeatherView.Season:
                 var seasons = Outlooks.SeasonsFor(place);
                 foreach (var season in seasons) Leanings(column, season);
-                if (seasons.Count == 0) column.Children.Add(Note("NOAA's outlooks haven't come in yet."));
+                if (seasons.Count == 0) column.Children.Add(HoneycombPanel.Note("NOAA's outlooks haven't come in yet."));
                 break;
             default:
                 var frost = Frost.For(zip, today.Year);
                 if (frost is null)
                 {
-                    column.Children.Add(Note("No weather station is near enough to say."));
+                    column.Children.Add(HoneycombPanel.Note("No weather station is near enough to say."));
                     break;
                 }
                 if (frost.Rare)
                     column.Children.Add(Words("Frost is rare here.", Theme.Display, 15, Theme.Ink, 4));
                 else
                 {
-                    column.Children.Add(Note("Last frost, usually", 2));
+                    column.Children.Add(HoneycombPanel.Note("Last frost, usually", 2));
                     column.Children.Add(Words(frost.Last.ToString("MMM d", US), Theme.Display, 17, Theme.Ink));
-                    column.Children.Add(Note("as late as " + frost.LastLate.ToString("MMM d", US)));
-                    column.Children.Add(Note("First frost, usually", 6));
+                    column.Children.Add(HoneycombPanel.Note("as late as " + frost.LastLate.ToString("MMM d", US)));
+                    column.Children.Add(HoneycombPanel.Note("First frost, usually", 6));
                     column.Children.Add(Words(frost.First.ToString("MMM d", US), Theme.Display, 17, Theme.Ink));
-                    column.Children.Add(Note("as early as " + frost.FirstEarly.ToString("MMM d", US)));
+                    column.Children.Add(HoneycombPanel.Note("as early as " + frost.FirstEarly.ToString("MMM d", US)));
                 }
-                column.Children.Add(Note("A station " + frost.Station, 4));
+                column.Children.Add(HoneycombPanel.Note("A station " + frost.Station, 4));
                 break;
         }
         return column;
@@ -391,9 +391,9 @@ internal sealed class WidgetView : Canvas
             case PcView.Processor:
                 return PcGauges.Processor() is { } load
                     ? Glance.Ring(load, Percent(load), "Processor", false)
-                    : Column(Title("Processor"), Note("Windows didn't say how busy it is."));
+                    : Column(Title("Processor"), HoneycombPanel.Note("Windows didn't say how busy it is."));
             case PcView.Memory:
-                if (PcGauges.Memory() is not { Total: > 0 } memory) return Column(Title("Memory"), Note("Windows didn't say how much is in use."));
+                if (PcGauges.Memory() is not { Total: > 0 } memory) return Column(Title("Memory"), HoneycombPanel.Note("Windows didn't say how much is in use."));
                 double used = (double)memory.Used / memory.Total;
                 return Glance.Ring(used, Percent(used), $"Memory: {Bytes(memory.Used)} of {Bytes(memory.Total)}", false);
             case PcView.Network:
@@ -401,7 +401,7 @@ internal sealed class WidgetView : Canvas
                 return Column(Title("Network"),
                     Words("↓ " + Bytes(down) + "/s", Theme.Display, 19, Theme.Ink, 4),
                     Words("↑ " + Bytes(up) + "/s", Theme.Display, 19, Theme.Ink, 2),
-                    Note("coming in and going out", 4));
+                    HoneycombPanel.Note("coming in and going out", 4));
             case PcView.Drives:
                 var column = Column(Title("Drives"));
                 foreach (var drive in PcGauges.Drives().Take(4))
@@ -418,9 +418,9 @@ internal sealed class WidgetView : Canvas
                 }
                 return column;
             default:
-                if (PcGauges.Battery() is not { } power) return Column(Title("Power"), Note("Windows didn't say."));
+                if (PcGauges.Battery() is not { } power) return Column(Title("Power"), HoneycombPanel.Note("Windows didn't say."));
                 if (power.Charge is not { } charge)
-                    return Column(Title("Power"), Words(power.Plugged ? "Plugged in" : "On battery", Theme.Display, 17, Theme.Ink, 4), Note("No battery to read"));
+                    return Column(Title("Power"), Words(power.Plugged ? "Plugged in" : "On battery", Theme.Display, 17, Theme.Ink, 4), HoneycombPanel.Note("No battery to read"));
                 string state = power.Charging ? "Charging" : power.Plugged ? "Plugged in"
                     : power.Left is { } left ? $"On battery, {(int)left.TotalHours} h {left.Minutes} min left" : "On battery";
                 return Glance.Ring(charge / 100.0, charge.ToString(US) + "%", state, false);
@@ -447,33 +447,33 @@ internal sealed class WidgetView : Canvas
         // Nothing picked to show gives no words.
         if (day.Words is null)
         {
-            column.Children.Add(Note("Pick what it shows with the pencil."));
+            column.Children.Add(HoneycombPanel.Note("Pick what it shows with the pencil."));
             return column;
         }
         if (day.Gem is { } gem) column.Children.Add(GemPicker(gem));
         else if (day.Sky is { } sky)
         {
-            if (sky.Yours is { } yours) column.Children.Add(Note("You: " + yours, 0, 2));
-            column.Children.Add(Note($"Sun in {sky.Sun} · Moon in {sky.Moon}", 0, 6));
+            if (sky.Yours is { } yours) column.Children.Add(HoneycombPanel.Note("You: " + yours, 0, 2));
+            column.Children.Add(HoneycombPanel.Note($"Sun in {sky.Sun} · Moon in {sky.Moon}", 0, 6));
         }
         else if (day.Sign is { } sign)
-            column.Children.Add(Note((sign.Yours ? "Your sign: " : "Today's sign: ") + sign.Sign + " · " + sign.Strength.Name, 0, 6));
+            column.Children.Add(HoneycombPanel.Note((sign.Yours ? "Your sign: " : "Today's sign: ") + sign.Sign + " · " + sign.Strength.Name, 0, 6));
         else if (day.NumberStrength is { } number)
         {
             column.Children.Add(Words(number.Number.ToString(US), Theme.Display, 26, Theme.Ink));
-            column.Children.Add(Note((number.Yours ? "Your Life Path: " : "Today's number: ") + number.Name + " · " + number.Strength.Name, 0, 6));
+            column.Children.Add(HoneycombPanel.Note((number.Yours ? "Your Life Path: " : "Today's number: ") + number.Name + " · " + number.Strength.Name, 0, 6));
         }
         else if (day.Numbers is { } numbers)
         {
             column.Children.Add(Words(numbers.DayNumber.ToString(US), Theme.Display, 26, Theme.Ink));
-            column.Children.Add(Note(numbers.Personal ? "Your personal day" : "Today's number", 0, numbers.LifePathName is null ? 6 : 0));
-            if (numbers.LifePathName is { } path) column.Children.Add(Note($"Life Path {numbers.LifePath}: {path}", 0, 6));
+            column.Children.Add(HoneycombPanel.Note(numbers.Personal ? "Your personal day" : "Today's number", 0, numbers.LifePathName is null ? 6 : 0));
+            if (numbers.LifePathName is { } path) column.Children.Add(HoneycombPanel.Note($"Life Path {numbers.LifePath}: {path}", 0, 6));
         }
         var words = Words(day.Words, Theme.Display, 14.5, Theme.Ink);
         if (day.IsPrompt) words.FontStyle = FontStyles.Italic;
         column.Children.Add(words);
         string? credit = day.Reference ?? (day.Author is { } author ? author + (day.Work is { } work ? ", " + work : "") : null);
-        if (credit is not null) column.Children.Add(Note("— " + credit, 6));
+        if (credit is not null) column.Children.Add(HoneycombPanel.Note("— " + credit, 6));
         // Only an answer written today goes with today's prompt.
         if (day.IsPrompt && Widget.AnsweredOn == today && !string.IsNullOrWhiteSpace(Widget.Answer))
             column.Children.Add(Words(Widget.Answer.Trim(), Theme.Sans, 12.5, Theme.Ink, 6));
@@ -558,8 +558,6 @@ internal sealed class WidgetView : Canvas
             TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(left, top, 0, bottom),
         }.Paint(TextBlock.ForegroundProperty, ink);
-
-    static TextBlock Note(string words, double top = 0, double bottom = 0) => Words(words, Theme.Sans, 11.5, Theme.SoftInk, top, bottom);
 
     /// <summary>A card's name on one line, the whole of it in the tooltip.</summary>
     static TextBlock Title(string words)
