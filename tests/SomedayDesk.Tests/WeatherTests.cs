@@ -15,8 +15,9 @@ public class WeatherTests
     public void ZipCodesAreLookedUpByFiveDigitsKeepingTheirLeadingZeros()
     {
         Assert.True(Weather.Known("60601"));
-        Assert.Equal((42.3576, -71.0684), Weather.Place("02108"));
+        Assert.Equal((42.355097, -71.065737), Weather.Place("02108"));
         Assert.NotNull(Weather.Place("00901"));
+        Assert.All(["59715", "96813", "99501", "04101"], zip => Assert.True(Weather.Known(zip)));
         Assert.False(Weather.Known("2108"));
         Assert.False(Weather.Known("99999"));
         Assert.False(Weather.Known("0210x"));
