@@ -79,6 +79,8 @@ internal static class Outlooks
     private static IReadOnlyList<Outlook> seasons = [];
     private static readonly CultureInfo US = CultureInfo.GetCultureInfo("en-US");
     private static bool busy;
+    /// <summary>Counts the clears, so a refresh that was under way during one keeps nothing.</summary>
+    private static int clears;
 
     /// <summary>Whether a refresh is under way; a call made meanwhile is dropped.</summary>
     public static bool Busy => busy;
@@ -109,9 +111,10 @@ internal static class Outlooks
         (double Latitude, double Longitude)? place, bool wantWeek2, bool wantSeasons)
     {
         // Clearing still records the place, even a null one. Changed fires only if something was
-        // being shown.
+        // being shown. A refresh still under way then keeps nothing it reads.
         if (place is not (double latitude, double longitude) || (!wantWeek2 && !wantSeasons))
         {
+            clears++;
             bool had = week2 is not null || seasons.Count > 0;
             week2 = null;
             seasons = [];
@@ -126,6 +129,7 @@ internal static class Outlooks
             // One request at a time — none while another is under way.
             return;
         busy = true;
+        int clearsBefore = clears;
         try
         {
         Directory.CreateDirectory(Folder);
@@ -177,6 +181,8 @@ internal static class Outlooks
             // The cast gives the tuple the declared list type.
             return (read, (IReadOnlyList<Outlook>)ahead);
         });
+        if (clears != clearsBefore)
+            return;
         // This is true when the kept place is missing or isn't this exact place. A move alone is
         // enough to raise Changed.
         bool current = latestPlace is not (double la, double lo) || la != latitude || lo != longitude;

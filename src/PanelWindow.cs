@@ -1241,7 +1241,8 @@ internal sealed class PanelWindow : Window
         // changed.
         if (onlyIfChanged && wanted == outlooksWanted) return;
         // Outlooks drops a call while it is busy, so the wishes are recorded only when it takes them.
-        if (Outlooks.Busy) return;
+        // A clear it always takes.
+        if (Outlooks.Busy && place != null && (wanted.Item2 || wanted.Item3)) return;
         outlooksWanted = wanted;
         Outlooks.RefreshAsync(wanted.Item1, wanted.Item2, wanted.Item3);
     }

@@ -37,8 +37,9 @@ internal static class Strengths
 
         string g = "“" + text + "”";
         string line = string.Format(strength.WithGoal, g);
-        char head = char.ToUpperInvariant(line[0]); // a goal may lead a sentence with a lower-case word
+        int at = line.StartsWith('“') ? 1 : 0; // a goal may lead a sentence with a lower-case word, past its quote mark
+        char head = char.ToUpperInvariant(line[at]);
         // The pick carries the goal unquoted.
-        return new Pick(strength, head + line[1..], text);
+        return new Pick(strength, line[..at] + head + line[(at + 1)..], text);
     }
 }

@@ -62,6 +62,32 @@ public class OutlooksTests
     }
 
     [Fact]
+    public async Task AClearMadeWhileARefreshIsUnderWayIsNotUndoneByIt()
+    {
+        Settings.DataFolder = Directory.CreateTempSubdirectory("outlooks-tests").FullName;
+        string map = Map("8-14 Day Outlook Valid: 6/28/2026 - 7/11/2026", ("40% Chance of Above", Box(Boston, 2)));
+        var listener = Serve(new() { ["/814temp_latest.kmz"] = Packed(map), ["/814prcp_latest.kmz"] = Packed(map) }, out string address);
+        int changes = 0;
+        Action changed = () => changes++;
+        try
+        {
+            Outlooks.Service = address;
+            Task pending = Outlooks.RefreshAsync(Boston, true, false);
+            await Outlooks.RefreshAsync(Boston, false, false);
+            Outlooks.Changed += changed;
+            await pending;
+        }
+        finally
+        {
+            Outlooks.Changed -= changed;
+            listener.Close();
+        }
+
+        Assert.Null(Outlooks.Week2For(Boston));
+        Assert.Equal(0, changes);
+    }
+
+    [Fact]
     public void ALeaningShadeOutranksEqualChancesAndTheStrongerLeanWins()
     {
         string kml = Map("Valid: DJF 2027",
