@@ -8,7 +8,7 @@ using BravoTra.Diagnostics;
 namespace SomedayDesk;
 
 /// <summary>
-/// A lattice of hexagons on a canvas, the one that sits beneath the Reminders widget.
+/// The panel's marks and quick adds, and the Reminders card that adds a reminder in place.
 /// </summary>
 internal sealed partial class HoneycombPanel : Canvas
 {
