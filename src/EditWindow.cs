@@ -1073,14 +1073,14 @@ internal sealed partial class EditWindow : Window
         }
         double? goal = Tracking.Parse(target.Text);
         // A blank amount counts as 0.
-        double? so_far = amount.Text.Trim().Length == 0 ? 0 : Tracking.Parse(amount.Text);
+        double? soFar = amount.Text.Trim().Length == 0 ? 0 : Tracking.Parse(amount.Text);
         // This rejects a goal that didn't parse, as well as zero or a negative number.
         if (goal is not > 0) { problem.Text = "Give the goal as a number above zero, like 5000."; return false; }
         // This rejects an amount that didn't parse, as well as a negative one.
-        if (so_far is not >= 0) { problem.Text = "Give how far you've come as a number, like 1850."; return false; }
+        if (soFar is not >= 0) { problem.Text = "Give how far you've come as a number, like 1850."; return false; }
         widget.Text = words;
         widget.Target = goal.Value;
-        widget.Amount = so_far.Value;
+        widget.Amount = soFar.Value;
         // A blank unit is stored as null.
         widget.Unit = unit.Text.Trim().Length > 0 ? unit.Text.Trim() : null;
         bool there = Tracking.IsThere(widget);
