@@ -34,7 +34,7 @@ internal sealed class PanelWindow : Window
     /// <summary>
     /// Width of the screen map on the Board tab; its height is 5/12 of this, about 54.
     /// </summary>
-    private const double BoardCellPicker = 130d;
+    private const double ScreenMapWidth = 130d;
 
     private const int WmDisplayChange = 0x7E;
     private const int WmSettingChange = 0x1A;
@@ -336,7 +336,7 @@ internal sealed class PanelWindow : Window
     {
         // The screen map is offered only with two or more screens and once the handle exists.
         if (Native.Monitors().Count <= 1 || Handle == IntPtr.Zero) return null;
-        return ScreenPicker(BoardCellPicker, BoardCellPicker * 5 / 12);
+        return ScreenPicker(ScreenMapWidth, ScreenMapWidth * 5 / 12);
     }
 
     /// <summary>
