@@ -90,12 +90,12 @@ internal sealed class DragGhost : Window
       return;
     }
     // A point off every monitor but not parked falls back to a scale of 1.0.
-    var dpi = monitor == IntPtr.Zero ? 1.0 : Native.Scale(monitor);
-    var pad = (int)Math.Round(Bleed * dpi);
+    var scale = monitor == IntPtr.Zero ? 1.0 : Native.Scale(monitor);
+    var pad = (int)Math.Round(Bleed * scale);
     // Window size is the logical widget size times monitor scale plus bleed on both sides, e.g.
     // width 200 at 1.5 scale gives 300 + 24 * 2 = 348 device px.
-    var w = (int)Math.Round(width * dpi) + pad * 2;
-    var h = (int)Math.Round(height * dpi) + pad * 2;
+    var w = (int)Math.Round(width * scale) + pad * 2;
+    var h = (int)Math.Round(height * scale) + pad * 2;
     // Shift by pad so the widget itself, not the bleed, lands at (x, y).
     Native.SetWindowPos(new WindowInteropHelper(this).Handle, Native.HWND_TOPMOST, x - pad, y - pad, w, h,
         Native.SWP_NOACTIVATE);
