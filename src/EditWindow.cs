@@ -811,7 +811,7 @@ internal sealed partial class EditWindow : Window
         clearPicture.IsEnabled = image is not null;
         if (image is null) return;
         // The picture fits the 380 by 170 box either way. For example, 4000 by 3000 gives
-        // min(0.0425, 0.095) = 0.0425, shown at 170 by 127.5.
+        // min(0.0567, 0.095) = 0.0567, shown at about 227 by 170.
         double scale = Math.Min(PreviewHeight / image.PixelHeight, PreviewWidth / image.PixelWidth);
         // The canvas is exactly the shown picture's size, so a position divided by its size is a
         // fraction of the picture.
