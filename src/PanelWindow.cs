@@ -1156,10 +1156,9 @@ internal sealed class PanelWindow : Window
         string todayText = string.Join("\n", Reminders
             .OnToday(lists.Where(c => !c.OnShelf).SelectMany(c => c.Reminders), today)
             .Select(r => $"{r.Text} {Reminders.Until(r, now)} {r.At is DateTime at && now >= at.AddMinutes(-r.Before)}"));
-        bool typing = TypingInPanel;
         // todayShown is left alone while the Today tab is hidden or the user is typing, so the
         // change is still picked up on a later tick.
-        if (todayText != todayShown && PanelShowing && named["Today"].IsChecked.GetValueOrDefault() && !typing)
+        if (todayText != todayShown && PanelShowing && named["Today"].IsChecked.GetValueOrDefault() && !TypingInPanel)
         {
             if (todayShown != null) honeycomb.Refresh();
             todayShown = todayText;
@@ -1211,10 +1210,9 @@ internal sealed class PanelWindow : Window
 
     private void ShowWeather()
     {
-        bool typing = TypingInPanel;
         // Refreshes the panel only when the Today tab shows, or when there are no ads, and never
         // while the user types.
-        if ((named["Today"].IsChecked.GetValueOrDefault() || adFree.NoAds) && !typing)
+        if ((named["Today"].IsChecked.GetValueOrDefault() || adFree.NoAds) && !TypingInPanel)
             honeycomb.Refresh();
         if (WeatherCards().Any())
         {
