@@ -167,8 +167,7 @@ internal sealed partial class HoneycombPanel : Canvas
     /// </summary>
     public static void Unparent(FrameworkElement element)
     {
-        var parent = element.Parent;
-        switch (parent)
+        switch (element.Parent)
         {
             case Decorator decorator:
                 decorator.Child = null;
@@ -221,7 +220,7 @@ internal sealed partial class HoneycombPanel : Canvas
     /// </summary>
     double PlateOpacity() => settings.WordGlow is { } glow
         ? Math.Clamp(glow, 0, MostGlow)
-        : (1 - Solidness()) / OpenTabOverPicture * MostGlow;
+        : (1 - Solidness()) / 0.85 * MostGlow;
 
     /// <summary>
     /// Kept within 0.15..1, so the panel never fades out entirely; 0.05 reads as 0.15.
@@ -336,7 +335,7 @@ internal sealed partial class HoneycombPanel : Canvas
                 {
                     // (102 - 10 / √3) / 0.49 ≈ 196.4, so the hexagon clip centred on the image
                     // spans the cell.
-                    var size = (CellRadius - 10 / Math.Sqrt(3)) / IconHexagon;
+                    var size = (CellRadius - Gap / Math.Sqrt(3)) / IconHexagon;
                     var image = new Image
                     {
                         Source = icon, Width = size, Height = size,
@@ -421,7 +420,7 @@ internal sealed partial class HoneycombPanel : Canvas
 
     private void TitleButtons(bool picture)
     {
-        var buttons = new StackPanel { Width = CellWidth - ThumbSize };
+        var buttons = new StackPanel { Width = CellWidth - 32 };
         var today = new Button
         {
             Content = "Check off today", Style = Theme.Primary, FontSize = 13,
@@ -441,14 +440,14 @@ internal sealed partial class HoneycombPanel : Canvas
         LookInk(buttons);
         Cell(0, 2, "SD.Header", buttons, picture, null, false);
 
-        var (width, comb, high) = MenuLattice();
-        var menu = new Grid { Width = 3 * width + 8, Height = 54 + 2 * high };
+        var (width, step, rise) = MenuLattice();
+        var menu = new Grid { Width = 3 * width + 8, Height = 54 + 2 * rise };
         var pair = new Canvas();
         var shrink = SmallComb(MenuGlyph("\uE921", 14), false, "Minimize", "Minimize", minimize);
         var shut = SmallComb(MenuGlyph("\uE8BB", 14), false, "Close", "Close the panel (the board stays on your desktop)", close);
         // The two combs sit one comb width apart, centred at half and one and a half combs.
-        Canvas.SetLeft(shrink, comb / 2);
-        Canvas.SetLeft(shut, 1.5 * comb);
+        Canvas.SetLeft(shrink, step / 2);
+        Canvas.SetLeft(shut, 1.5 * step);
         pair.Children.Add(shrink);
         pair.Children.Add(shut);
         menu.Children.Add(pair);
@@ -491,10 +490,10 @@ internal sealed partial class HoneycombPanel : Canvas
         var point = new Point(center.X + Math.Cos(spread) * reach, center.Y + Math.Sin(spread) * reach);
         var size = 5.0 + random.NextDouble() * 6;
         // The glow's centre alpha, 112 of 255.
-        const byte Black = 112;
+        const byte GlowAlpha = 112;
         var star = new Grid { Width = 6 * size, Height = 6 * size, RenderTransformOrigin = new Point(0.5, 0.5), Opacity = 0, IsHitTestVisible = false };
         star.Children.Add(new Ellipse { Width = 6 * size, Height = 6 * size,
-            Fill = new RadialGradientBrush(Color.FromArgb(Black, 0xFF, 0xF3, 0xD0), Color.FromArgb(0, 0xFF, 0xF3, 0xD0)) });
+            Fill = new RadialGradientBrush(Color.FromArgb(GlowAlpha, 0xFF, 0xF3, 0xD0), Color.FromArgb(0, 0xFF, 0xF3, 0xD0)) });
         const double middleShare = 3, armShare = 1.6, sharpness = 0.18;
         // Three sizes is half the 6-size box, so the star's centre is the box's centre, which
         // lands on the chosen point.
@@ -522,12 +521,12 @@ internal sealed partial class HoneycombPanel : Canvas
 
     private void Twinkle()
     {
-        var age = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         // Walks backwards so RemoveAt doesn't skip the next star.
         for (var i = twinkling.Count - 1; i >= 0; i--)
         {
             var (star, grow, spin, born, turn) = twinkling[i];
-            var passed = (age - born).TotalSeconds / SparkleLife;
+            var passed = (now - born).TotalSeconds / SparkleLife;
             if (passed >= 1)
             {
                 (star.Parent as Panel)?.Children.Remove(star);
@@ -538,7 +537,7 @@ internal sealed partial class HoneycombPanel : Canvas
             // rest, peaking at 0.72 s of 1.8 s. Scale runs 0.3 to 1.0 and opacity up to 0.95.
             var wave = passed < 0.4 ? Math.Sin(passed / 0.4 * Math.PI / 2) : Math.Cos((passed - 0.4) / 0.6 * Math.PI / 2);
             star.Opacity = 0.95 * wave;
-            grow.ScaleX = grow.ScaleY = 0.3 + MenuDrawing * wave;
+            grow.ScaleX = grow.ScaleY = 0.3 + 0.7 * wave;
             // Turns ±45° over its life.
             spin.Angle = turn * passed;
         }
