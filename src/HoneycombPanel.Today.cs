@@ -116,14 +116,13 @@ internal sealed partial class HoneycombPanel : Canvas
 			return text;
 		}
 
-		var at = reminder.At;
 		// A timed reminder is gold from At minus Before minutes through At plus the grace, both
 		// ends included. At 3:00 PM with Before 15, it turns gold at 2:45 PM.
-		if (at is { } at0)
+		if (reminder.At is { } at)
 		{
 			// From its reminding time until the grace is over: the reminding cell, gold
 			// all over. Before or after that, it's a normal cell with its time, like the rest.
-			var reminding = now >= at0.AddMinutes(-reminder.Before) && now <= at0 + Reminders.Grace;
+			var reminding = now >= at.AddMinutes(-reminder.Before) && now <= at + Reminders.Grace;
 			var ink = reminding ? "SD.GoldInk" : "SD.Ink";
 			var soft = reminding ? "SD.GoldInk" : "SD.SoftInk";
 
