@@ -64,10 +64,10 @@ internal sealed partial class HoneycombPanel : Canvas
         // starts at 4 and shows steps 4 to 7. If every step is done, FindIndex gives -1 and the
         // window holds the last four. Cards with four or fewer steps skip the clamp, because Count
         // - 4 would be below the minimum and Math.Clamp throws when min exceeds max.
-        int first = card.Steps.Count <= 4 ? 0 : Math.Clamp(next < 0 ? card.Steps.Count : next - 1, 0, card.Steps.Count - 4);
-        if (card.Steps.Count > 4)
+        int first = card.Steps.Count <= MostSteps ? 0 : Math.Clamp(next < 0 ? card.Steps.Count : next - 1, 0, card.Steps.Count - MostSteps);
+        if (card.Steps.Count > MostSteps)
             panel.Children.Add(Words($"{card.Steps.Count(st => st.Done)} of {card.Steps.Count} done", Theme.Sans, 11, "SD.SoftInk", 0, 3));
-        foreach (Step step in card.Steps.Skip(first).Take(4))
+        foreach (Step step in card.Steps.Skip(first).Take(MostSteps))
         {
             // With still set, steps are drawn as text with no checkboxes, so nothing can be
             // ticked.
@@ -197,7 +197,7 @@ internal sealed partial class HoneycombPanel : Canvas
         // in range.
         Cell(PageCells[first].Row, PageCells[first].Column, "SD.Paper", display, picture, null, false);
         // Behind icons can also draw this panel into the wallpaper when it closes.
-        StackPanel inWaller = Titled("Behind icons");
+        StackPanel inWallpaper = Titled("Behind icons");
         CheckBox panelsToo = Box("Put this panel in the wallpaper too", settings.PanelInWallpaper);
         panelsToo.ToolTip = "When the board is behind your icons and you close the panel, draw the panel into the wallpaper with the cards";
         panelsToo.Click += (_, _) =>
@@ -206,9 +206,9 @@ internal sealed partial class HoneycombPanel : Canvas
             settings.Save();
             AppLog.Info("Panel in the wallpaper: " + (settings.PanelInWallpaper ? "on" : "off"));
         };
-        inWaller.Children.Add(panelsToo);
-        inWaller.Children.Add(Words("When you close it. Otherwise only the cards go there.", Theme.Sans, 10.5, "SD.SoftInk", 6, 0));
-        Cell(PageCells[first + 1].Row, PageCells[first + 1].Column, "SD.Paper", inWaller, picture, null, false);
+        inWallpaper.Children.Add(panelsToo);
+        inWallpaper.Children.Add(Words("When you close it. Otherwise only the cards go there.", Theme.Sans, 10.5, "SD.SoftInk", 6, 0));
+        Cell(PageCells[first + 1].Row, PageCells[first + 1].Column, "SD.Paper", inWallpaper, picture, null, false);
         (int screenRow, int screenColumn) = PageCells[first + 2];
         if (controls.Screens() is { } pickScreen)
         {
@@ -264,15 +264,15 @@ internal sealed partial class HoneycombPanel : Canvas
         // When the shelf runs over a page, the last cell also goes to the page turner.
         int perPage = PageCells.Length - 2;
         bool turning = shelf.Count > perPage;
-        int perShelfCard = turning ? perPage - 1 : perPage;
+        int cardsPerPage = turning ? perPage - 1 : perPage;
         // Rounds up, with at least one page even when the shelf is empty. Example: with 12 page
         // cells, perPage is 10. A shelf of 15 turns pages, so 9 cards fit on each and (15 + 8) / 9
         // gives 2 pages.
-        int shelfPages = Math.Max(1, (shelf.Count + perShelfCard - 1) / perShelfCard);
+        int shelfPages = Math.Max(1, (shelf.Count + cardsPerPage - 1) / cardsPerPage);
         // Pulls the page back in range when the shelf has shrunk, for instance after the only card
         // on the last page was removed.
         reachedPage = Math.Clamp(reachedPage, 0, shelfPages - 1);
-        List<Widget> onPage = shelf.Skip(reachedPage * perShelfCard).Take(perShelfCard).ToList();
+        List<Widget> onPage = shelf.Skip(reachedPage * cardsPerPage).Take(cardsPerPage).ToList();
         int index = 1;
         foreach (Widget widget in onPage)
         {
@@ -282,8 +282,8 @@ internal sealed partial class HoneycombPanel : Canvas
         (int sayingRow, int sayingColumn) = PageCells[index++];
         if (shelf.Count == 0)
             Cell(sayingRow, sayingColumn, "SD.Paper", Words("When you reach a goal, click it on Today, or double-click its card, click the pencil and check \"I reached this goal\". It celebrates, then comes to rest here. Countdowns you mark done come here too.", Theme.Sans, 11.5, "SD.SoftInk", 0, 0), picture);
-        else if (chosenReached is { } mine)
-            ActionsCell(sayingRow, sayingColumn, mine, picture);
+        else if (chosenReached is { } chosen)
+            ActionsCell(sayingRow, sayingColumn, chosen, picture);
         else Cell(sayingRow, sayingColumn, "SD.Paper", Words("Click a goal to put it back on the board, share it or remove it.", Theme.Sans, 12, "SD.SoftInk", 0, 0), picture);
         // When turning, the blanks stop one cell short so the turner can take the final cell.
         int lastBlank = turning ? PageCells.Length - 1 : PageCells.Length;
@@ -314,7 +314,7 @@ internal sealed partial class HoneycombPanel : Canvas
         panel.Children.Add(Words(countdown ? "Done" : "Reached", Theme.Sans, 11, "SD.GoldInk", 10, 0));
         if (widget.ReachedOn is { } day)
             panel.Children.Add(Words(day.ToString("ddd, MMM d, yyyy", US), Theme.Sans, 11, "SD.GoldInk", 0, 0));
-        Grid cell = Cell(row, column, "SD.Gold", panel, picture, 0.9, false);
+        Grid cell = Cell(row, column, "SD.Gold", panel, picture, GoldOverPicture, false);
         if (chosen)
         {
             Path band = new() { Data = InnerOutline(), StrokeThickness = 3, Stroke = System.Windows.Media.Brushes.White, IsHitTestVisible = false };
