@@ -54,7 +54,7 @@ internal sealed partial class HoneycombPanel : Canvas
                         Width = size,
                         Height = size,
                         ToolTip = "SomedayDesk",
-                        Clip = Comb.Outline(new Point(size / 2, size / 2), CellRadius - 10 / Math.Sqrt(3) - MenuComb, 4),
+                        Clip = Comb.Outline(new Point(size / 2, size / 2), CellRadius - Gap / Math.Sqrt(3) - MenuComb, MenuCorner),
                     };
                     RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
                     // Kept so ShowDayPart can later swap the source without rebuilding the menu.
@@ -103,7 +103,7 @@ internal sealed partial class HoneycombPanel : Canvas
         double width = MenuComb * Math.Sqrt(3);
         // The width is that of a pointy-top hexagon with circumradius MenuComb. The step adds a
         // 4-unit gap between neighbours.
-        return (width, width + 4, 43.964);
+        return (width, width + MenuGap, 43.964);
     }
 
     private static TextBlock MenuGlyph(string glyph, double size = 19)
@@ -121,7 +121,7 @@ internal sealed partial class HoneycombPanel : Canvas
     {
         double width = MenuLattice().Width;
         Grid face = new() { Width = width, Height = 54 };
-        Geometry outline = Comb.Outline(new Point(width / 2, MenuComb), CellRadius - 10 / Math.Sqrt(3) - MenuComb, 4);
+        Geometry outline = Comb.Outline(new Point(width / 2, MenuComb), CellRadius - Gap / Math.Sqrt(3) - MenuComb, MenuCorner);
 
         face.Children.Add(Theme.Paint(Theme.Paint(new Path { Data = outline, StrokeThickness = 1.2 },
             Shape.FillProperty, open ? "SD.Coral" : "SD.Paper"),
@@ -393,18 +393,18 @@ internal sealed partial class HoneycombPanel : Canvas
             using Stream? stream = typeof(HoneycombPanel).Assembly.GetManifestResourceStream("Pictures." + name + ".png");
             if (stream != null)
             {
-                BitmapImage full = new();
-                full.BeginInit();
+                BitmapImage bitmap = new();
+                bitmap.BeginInit();
                 // OnLoad reads every pixel during EndInit, so the using block can close the stream
                 // afterwards.
-                full.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 // Only the width is set, so the decoder keeps the aspect ratio.
-                if (thumbnail) full.DecodePixelWidth = ThumbPixels;
-                full.StreamSource = stream;
-                full.EndInit();
+                if (thumbnail) bitmap.DecodePixelWidth = ThumbPixels;
+                bitmap.StreamSource = stream;
+                bitmap.EndInit();
                 // Frozen bitmaps are immutable and can be shared by every Image that uses them.
-                full.Freeze();
-                picture = full;
+                bitmap.Freeze();
+                picture = bitmap;
             }
         }
         catch (Exception bad) when (bad is IOException or NotSupportedException or FileFormatException)
@@ -484,7 +484,7 @@ internal sealed partial class HoneycombPanel : Canvas
     private static readonly Dictionary<string, BitmapSource?> Decoded = new();
     private static readonly ControlTemplate Bare = MakeBare();
     private static readonly object CellButton = new();
-    private static readonly (int Row, int Column)[] PageCells = Cells().Where(c => c.Item1 >= 2).ToArray();
+    private static readonly (int Row, int Column)[] PageCells = Cells().Where(c => c.Row >= 2).ToArray();
 
     // Sparkles only run while the board is on screen.
     private void Watched(object sender, DependencyPropertyChangedEventArgs e)
