@@ -93,7 +93,7 @@ internal sealed partial class HoneycombPanel
         StackPanel panel = Titled("Picture");
         // Rows overlap by a quarter of the hexagon's height so the points nest: rowStep is 36.8 *
         // 0.75 + 3.48 = 31.08, and three rows stand 2 * 31.08 + 36.8 = 98.96 tall.
-        double cell = ThumbSize, tall = 36.8, step = cell + 4, rowStep = tall * 0.75 + 3.48;
+        double cell = ThumbSize, tall = 36.8, step = cell + ThumbGap, rowStep = tall * 0.75 + 3.48;
         int[] rows = [3, 2, 3];
         Canvas layout = new()
         {
@@ -161,8 +161,7 @@ internal sealed partial class HoneycombPanel
     private void AboutCells(bool picture)
     {
         StackPanel name = new();
-        TextBlock nameText = Words("SomedayDesk", Theme.Title, 26, "SD.Ink", 0, bottom: 0);
-        name.Children.Add(nameText);
+        name.Children.Add(Words("SomedayDesk", Theme.Title, 26, "SD.Ink", 0, bottom: 0));
         name.Children.Add(Words($"Version {UpdateCheck.Running}", Theme.Sans, 12, "SD.Ink", 2, bottom: 0));
         TextBlock credit = Words("", Theme.Sans, 11, "SD.SoftInk", 4, bottom: 0);
         credit.Inlines.Add("by ");
@@ -183,19 +182,19 @@ internal sealed partial class HoneycombPanel
             AppLog.Info("Play intro at start: " + (settings.PlayIntro ? "on" : "off"));
         };
         name.Children.Add(intro);
-        (int Column, int Row)[] below = PageCells.Where(c => c.Item1 == PageCells[^1].Item1).ToArray();
-        (int Column, int Row)[] above = PageCells.Where(c => c.Item1 != PageCells[^1].Item1).ToArray();
-        (int Column, int Row) updates = below[0], crash = below[1], middle = below[2], support = below[3],
+        (int Row, int Column)[] below = PageCells.Where(c => c.Row == PageCells[^1].Row).ToArray();
+        (int Row, int Column)[] above = PageCells.Where(c => c.Row != PageCells[^1].Row).ToArray();
+        (int Row, int Column) updates = below[0], crash = below[1], middle = below[2], support = below[3],
             tour = above[1], creditCell = above[2];
-        Cell(middle.Item1, middle.Item2, "SD.Paper", name, picture);
+        Cell(middle.Row, middle.Column, "SD.Paper", name, picture);
         // The last cell is left out here because Quit fills it; every cell not given content is
         // still drawn as empty paper, so the honeycomb has no holes.
-        foreach ((int c, int r) in PageCells[..^1])
-            if ((c, r) != updates && (c, r) != crash && (c, r) != middle && (c, r) != support
-                && (c, r) != creditCell && (c, r) != tour)
-                Cell(c, r, "SD.Paper", null, picture);
+        foreach ((int row, int column) in PageCells[..^1])
+            if ((row, column) != updates && (row, column) != crash && (row, column) != middle && (row, column) != support
+                && (row, column) != creditCell && (row, column) != tour)
+                Cell(row, column, "SD.Paper", null, picture);
         // With updates not offered, that cell is drawn empty rather than missing.
-        if (!app.UpdatesOffered) Cell(updates.Item1, updates.Item2, "SD.Paper", null, picture);
+        if (!app.UpdatesOffered) Cell(updates.Row, updates.Column, "SD.Paper", null, picture);
         if (app.UpdatesOffered)
         {
             StackPanel gettingUpdates = Titled("Updates");
@@ -212,7 +211,7 @@ internal sealed partial class HoneycombPanel
             };
             gettingUpdates.Children.Add(check);
             gettingUpdates.Children.Add(Words("Asks our website now and then; sends nothing about you.", Theme.Sans, 10.5, "SD.SoftInk", 6));
-            Cell(updates.Item1, updates.Item2, "SD.Paper", gettingUpdates, picture, glow: false);
+            Cell(updates.Row, updates.Column, "SD.Paper", gettingUpdates, picture, glow: false);
         }
         StackPanel crashes = Titled("Crash reports");
         // Not yet chosen shows as unticked.
@@ -221,12 +220,12 @@ internal sealed partial class HoneycombPanel
         autoSend.Click += (_, _) => CrashReporter.AutoSend = autoSend.IsChecked ?? false;
         crashes.Children.Add(autoSend);
         crashes.Children.Add(Words("Otherwise you're asked each time something goes wrong.", Theme.Sans, 10.5, "SD.SoftInk", 6));
-        Cell(crash.Item1, crash.Item2, "SD.Paper", crashes, picture, glow: false);
+        Cell(crash.Row, crash.Column, "SD.Paper", crashes, picture, glow: false);
         StackPanel supports = Titled("Support");
         supports.Children.Add(Pill("Send logs...", "Send SomedayDesk's log to Bluefern Studio, to help with a problem",
             async () => await app.SendLogs()));
         supports.Children.Add(Pill("Open log folder", "Show the log files in File Explorer", app.OpenLogs));
-        Cell(support.Item1, support.Item2, "SD.Paper", supports, picture, glow: false);
+        Cell(support.Row, support.Column, "SD.Paper", supports, picture, glow: false);
         // New here: redo the small tour, for anyone who dismissed it.
         StackPanel newHere = Titled("New here?");
         newHere.Children.Add(Pill("Show me around",
@@ -234,14 +233,14 @@ internal sealed partial class HoneycombPanel
         newHere.Children.Add(Pill("Read the guide",
             "Open SomedayDesk's guide in your browser: how to use it, every setting, and answers",
             () => Theme.OpenAddress(Theme.GuideUrl)));
-        Cell(tour.Item1, tour.Item2, "SD.Paper", newHere, picture, glow: false);
-        Cell(creditCell.Item1, creditCell.Item2, "SD.Paper", Theme.FontCredit(
+        Cell(tour.Row, tour.Column, "SD.Paper", newHere, picture, glow: false);
+        Cell(creditCell.Row, creditCell.Column, "SD.Paper", Theme.FontCredit(
             Words("", Theme.Sans, 10.5, "SD.SoftInk")), picture);
         StackPanel quit = Titled("Quit");
         quit.Children.Add(Words("Closing the panel leaves the board on your desktop. Quit takes it off too.", Theme.Sans, 10.5, "SD.SoftInk", 0, 6));
         quit.Children.Add(Pill("Quit SomedayDesk", "Close the panel and take the board off the desktop", app.Quit));
-        (int, int) quitCell = PageCells[^1];
-        Cell(quitCell.Item1, quitCell.Item2, "SD.Paper", quit, picture, glow: false);
+        (int Row, int Column) quitCell = PageCells[^1];
+        Cell(quitCell.Row, quitCell.Column, "SD.Paper", quit, picture, glow: false);
     }
 
     /// <summary>A tick box with its words as the label, wrapped to a button's width and centered in its cell.</summary>
@@ -358,7 +357,7 @@ internal sealed partial class HoneycombPanel
             bool on = palette.Name == chosen && dark == Theme.IsDark;
             // Look i sits in column i % 3 and row i / 3; look 4 is centered at 1.5 GemStep across
             // and down.
-            Canvas gem = GemArt.Draw(palette.Gem, new Point(GemStep * (i % 3 + 0.5), GemStep * (i / 3 + 0.5)), 10, on, ink);
+            Canvas gem = GemArt.Draw(palette.Gem, new Point(GemStep * (i % 3 + 0.5), GemStep * (i / 3 + 0.5)), GemSize, on, ink);
             gem.Cursor = Cursors.Hand;
             gem.ToolTip = Gems.Sentence(palette.Gem) + " (" + (dark ? "dark" : "light") + " look)";
             AutomationProperties.SetName(gem, palette.Name + " colors, " + (dark ? "dark" : "light") + " look");
