@@ -41,7 +41,7 @@ internal sealed partial class HoneycombPanel : Canvas
         internal void PickRepeat(int index)
         {
             // The index must lie within Reminders.Repeats.
-            repeat = Reminders.Repeats[index].Item1;
+            repeat = Reminders.Repeats[index].Choice;
         }
 
         internal void Close()
