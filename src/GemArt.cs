@@ -67,7 +67,7 @@ internal static class GemArt
         Point P(double x, double y) => new(at.X + x * size, at.Y + y * size);
         void Face(uint rgb, params Point[] corners) => art.Children.Add(new Path
         {
-            Data = new PathGeometry([new PathFigure(corners[0], [.. corners.Skip(1).Select(p => (PathSegment)new LineSegment(p, true))], true)]),
+            Data = new PathGeometry([new PathFigure(corners[0], [.. corners.Skip(1).Select(p => new LineSegment(p, true))], true)]),
             Fill = new SolidColorBrush(ColorOf(rgb)),
             Stroke = new SolidColorBrush(Color.FromArgb(80, 255, 255, 255)),
             StrokeThickness = 0.5, StrokeLineJoin = PenLineJoin.Round
@@ -82,7 +82,7 @@ internal static class GemArt
         Face(Palette.Shift(color, 25), P(-0.32, -0.2), P(0.32, -0.2), P(0, 1.05));
         Face(Palette.Shift(color, -45), P(0.32, -0.2), P(1, -0.2), P(0, 1.05));
         // The outline, over the seams, so the join reads as one drawn object.
-        var outline = new PathFigure(P(-0.5, -0.72), [.. new[] { P(0.5, -0.72), P(1, -0.2), P(0, 1.05), P(-1, -0.2) }.Select(p => (PathSegment)new LineSegment(p, true))], true);
+        var outline = new PathFigure(P(-0.5, -0.72), [.. new[] { P(0.5, -0.72), P(1, -0.2), P(0, 1.05), P(-1, -0.2) }.Select(p => new LineSegment(p, true))], true);
         art.Children.Add(new Path
         {
             Data = new PathGeometry([outline]),
@@ -134,9 +134,8 @@ internal static class GemArt
         {
             // The sheen band is unclipped. Offset 0.1 with radii 0.7 and 0.35, it reaches 0.8 and
             // 0.45 size from the middle, inside the dome's 1 by 0.8.
-            var edge = Ellipse(new Point(middle.X + size * 0.1, middle.Y + size * 0.1),
-                size * 0.7, size * 0.35, new SolidColorBrush(Color.FromArgb(144, 95, 176, 232)), blur: 3);
-            art.Children.Add(edge);
+            art.Children.Add(Ellipse(new Point(middle.X + size * 0.1, middle.Y + size * 0.1),
+                size * 0.7, size * 0.35, new SolidColorBrush(Color.FromArgb(144, 95, 176, 232)), blur: 3));
         }
 
         // The glint: one small hot ellipse up and to the left.
