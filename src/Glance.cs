@@ -48,7 +48,7 @@ internal static class Glance
             yield return (w.Text, null, "someday");
     }
 
-    /// <summary>A widget that already has its own name, trimmed down to one line.</summary>
+    /// <summary>A card's words cut down to their first line, trimmed.</summary>
     internal static string Short(string words) => words.Split('\n')[0].Trim();
 
     /// <summary>How far along, drawn as a ring with the figure inside it.</summary>
