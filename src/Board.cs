@@ -172,7 +172,7 @@ sealed class Board
                 continue;
             }
             (int row, int column)? slot = null, last = (widget.Row!.Value, widget.Column!.Value);
-            if (AdCell is (int attachedRow, int attachedColumn) && last == (attachedRow, attachedColumn))
+            if (AdCell is (int adCellRow, int adCellColumn) && last == (adCellRow, adCellColumn))
                 foreach (var cell in Comb.FillOrder(Free(Attached.Where(w => w != widget)), leftFirst: false))
                 {
                     var (x, y) = Corner(panel, cell.Row, cell.Column);
@@ -252,16 +252,16 @@ sealed class Board
     {
         if (PanelComb?.Invoke() is not { } panel) return null;
         // Half a card's width, not the whole: it shifts a top-left corner to the card's middle.
-        double width = Comb.Width * panel.scale / 2;
+        double halfWidth = Comb.Width * panel.scale / 2;
         // At 0.6, a card 200 pixels wide snaps within 120 pixels, middle to middle.
         double reach = SnapReach * Comb.Width * panel.scale;
-        var middle = new System.Windows.Point(x + width, y + Comb.Height * panel.scale / 2);
+        var middle = new System.Windows.Point(x + halfWidth, y + Comb.Height * panel.scale / 2);
         Slot? best = null;
         double nearest = reach;
         foreach (var cell in Free(Attached.Where(w => w != dragged)))
         {
             var (cellX, cellY) = Corner(panel, cell.row, cell.column);
-            double distance = (new System.Windows.Point(cellX + width, cellY + Comb.Height * panel.scale / 2) - middle).Length;
+            double distance = (new System.Windows.Point(cellX + halfWidth, cellY + Comb.Height * panel.scale / 2) - middle).Length;
             // A cell must be strictly nearer. Of equally near cells the first wins, and one
             // exactly at reach never snaps.
             if (distance >= nearest || !OnScreen(cellX, cellY, panel.scale)) continue;
@@ -278,12 +278,12 @@ sealed class Board
         if (PanelComb?.Invoke() is not { } panel) return null;
         // These are the footprints of cards standing free of the comb. A cell whose middle falls
         // in one is skipped, so a new card does not land on top of it.
-        var container = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();
+        var footprints = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();
         foreach (var cell in Comb.FillOrder(Free(Attached), leftFirst))
         {
             var (x, y) = Corner(panel, cell.Row, cell.Column);
             var middle = new System.Windows.Point(x + Comb.Width * panel.scale / 2, y + Comb.Height * panel.scale / 2);
-            if (OnScreen(x, y, panel.scale) && !container.Any(r => r.Contains(middle)))
+            if (OnScreen(x, y, panel.scale) && !footprints.Any(r => r.Contains(middle)))
                 return new Slot(cell.Row, cell.Column, x, y);
         }
         return null;
@@ -292,13 +292,13 @@ sealed class Board
     public List<Slot> AdSlots()
     {
         if (PanelComb?.Invoke() is not { } panel) return new();
-        var container = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();
+        var footprints = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();
         var slots = new List<Slot>();
         foreach (var cell in Free(Attached))
         {
             var (x, y) = Corner(panel, cell.row, cell.column);
             var middle = new System.Windows.Point(x + Comb.Width * panel.scale / 2, y + Comb.Height * panel.scale / 2);
-            if (OnScreen(x, y, panel.scale) && !container.Any(r => r.Contains(middle)))
+            if (OnScreen(x, y, panel.scale) && !footprints.Any(r => r.Contains(middle)))
                 slots.Add(new Slot(cell.row, cell.column, x, y));
         }
         return slots;
@@ -706,13 +706,13 @@ sealed class Board
         // When the panel's centre is on no work area, the default rect has zero width and the
         // panel's own rect becomes the area.
         if (work.Width == 0) work = panel;
-        var containers = windows.SelectMany(w => w.Footprints()).Select(f => f.Area).ToList();
+        var obstacles = windows.SelectMany(w => w.Footprints()).Select(f => f.Area).ToList();
         // The panel itself is an obstacle too.
-        containers.Add(new System.Windows.Rect(panel.Left, panel.Top, panel.Width, panel.Height));
+        obstacles.Add(new System.Windows.Rect(panel.Left, panel.Top, panel.Width, panel.Height));
         var size = new System.Windows.Size(Comb.Width * scale, Comb.Height * scale);
         var spot = Placement.FreeSpot(new System.Windows.Rect(work.Left, work.Top, work.Width, work.Height),
             new System.Windows.Rect(panel.Left, panel.Top, panel.Width, panel.Height),
-            panelOnRight, size, containers, NewWidgetGap * scale);
+            panelOnRight, size, obstacles, NewWidgetGap * scale);
         if (spot is { } where)
         {
             widget.X = (int)where.X; widget.Y = (int)where.Y;
@@ -720,11 +720,11 @@ sealed class Board
         else
         {
             // No screen to spare: beside the panel, stepping a little each time.
-            int spare = settings.Widgets.Count % 8;
+            int step = settings.Widgets.Count % 8;
             int ownWidth = (int)(Comb.Width * scale);
-            widget.X = panelOnRight ? panel.Left - ownWidth - NewWidgetStep - spare * NewWidgetStep
-                                    : panel.Right + NewWidgetStep + spare * NewWidgetStep;
-            widget.Y = panel.Top + spare * NewWidgetStep;
+            widget.X = panelOnRight ? panel.Left - ownWidth - NewWidgetStep - step * NewWidgetStep
+                                    : panel.Right + NewWidgetStep + step * NewWidgetStep;
+            widget.Y = panel.Top + step * NewWidgetStep;
         }
         settings.Widgets.Add(widget);
         AppLog.Info($"Added a {widget.Kind}");
