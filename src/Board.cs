@@ -850,7 +850,7 @@ sealed class Board
         // A panel in the foreground is left where it is, so it is not pushed down while in use.
         if (panelLayer != nint.Zero && Native.GetForegroundWindow() != panelLayer)
         {
-            Native.SetWindowPos(panelLayer, placeAfter, 0, 0, 0, 0, 0x13);   // no size, no move, no activate
+            Native.SetWindowPos(panelLayer, placeAfter, 0, 0, 0, 0, Native.SWP_NOACTIVATE | Native.SWP_NOMOVE | Native.SWP_NOSIZE);
             // The board windows then go under the panel.
             placeAfter = panelLayer;
         }
