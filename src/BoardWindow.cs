@@ -108,7 +108,7 @@ internal sealed class BoardWindow : Window
 
     public void ShootingStar(Random random)
     {
-        var fade = TimeSpan.FromSeconds(StarSeconds);
+        var duration = TimeSpan.FromSeconds(StarSeconds);
         var blocked = canvas.Children.OfType<WidgetView>()
             .Select(v => new Rect(Canvas.GetLeft(v), Canvas.GetTop(v), v.ActualWidth, v.ActualHeight)).ToList();
         double angle = 0, startX = 0, startY = 0;
@@ -164,15 +164,15 @@ internal sealed class BoardWindow : Window
 
         double radians = angle * Math.PI / 180;
         var ease = new QuadraticEase { EasingMode = EasingMode.EaseIn };
-        slide.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(0, StarTravel * Math.Cos(radians), fade)
+        slide.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(0, StarTravel * Math.Cos(radians), duration)
         {
             EasingFunction = ease,
         });
-        slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, StarTravel * Math.Sin(radians), fade)
+        slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, StarTravel * Math.Sin(radians), duration)
         {
             EasingFunction = ease,
         });
-        var show = new DoubleAnimationUsingKeyFrames { Duration = new Duration(fade) };
+        var show = new DoubleAnimationUsingKeyFrames { Duration = new Duration(duration) };
         show.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromPercent(0.15))); // fade in fast
         show.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromPercent(0.7))); // hang
         show.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromPercent(1))); // melt away
@@ -435,14 +435,14 @@ internal sealed class BoardWindow : Window
         // This replaces any render transform the view already had.
         view.RenderTransform = scale;
         view.RenderTransformOrigin = new Point(0.5, 0.5);
-        var birth = TimeSpan.FromSeconds(0.6);
+        var shrink = TimeSpan.FromSeconds(0.6);
         // The shrink ends 0.1 s before the burst does. With a 3 s length it starts at 2.3 s and
         // ends at 2.9 s; under 0.7 s the begin time is negative and it starts partway through.
-        var ripen = length - birth - TimeSpan.FromSeconds(0.1);
+        var shrinkStart = length - shrink - TimeSpan.FromSeconds(0.1);
         var ease = new QuadraticEase { EasingMode = EasingMode.EaseIn };
-        scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.2, birth) { BeginTime = ripen, EasingFunction = ease });
-        scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.2, birth) { BeginTime = ripen, EasingFunction = ease });
-        view.BeginAnimation(OpacityProperty, new DoubleAnimation(0, birth) { BeginTime = ripen, EasingFunction = ease });
+        scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.2, shrink) { BeginTime = shrinkStart, EasingFunction = ease });
+        scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.2, shrink) { BeginTime = shrinkStart, EasingFunction = ease });
+        view.BeginAnimation(OpacityProperty, new DoubleAnimation(0, shrink) { BeginTime = shrinkStart, EasingFunction = ease });
     }
 
     // Renders the board's widgets into a bitmap at the monitor's pixel size.
