@@ -207,7 +207,6 @@ internal static class Backdrops
 
         // For example, 1920x1080 gives 1036 stars.
         int count = (int)(w * h * StarsPerPixel);
-        SolidColorBrush dim = Brushes.White;
         for (int i = 0; i < count; i++)
         {
             double x = random.NextDouble() * w;
@@ -224,15 +223,15 @@ internal static class Backdrops
                 RadialGradientBrush glow = new(Color.FromArgb(112, 200, 216, 255), Color.FromArgb(0, 200, 216, 255));
                 dc.DrawEllipse(glow, null, new Point(x, y), radius * 5, radius * 5);
             }
-            dc.DrawEllipse(dim, null, new Point(x, y), radius, radius);
+            dc.DrawEllipse(Brushes.White, null, new Point(x, y), radius, radius);
             dc.Pop();
         }
 
         double discSize = Math.Min(w, h) * 0.045;
-        Point around = new(w * 0.78, h * 0.16);
-        dc.DrawEllipse(new RadialGradientBrush(Color.FromArgb(64, 255, 244, 214), Color.FromArgb(0, 255, 244, 214)), null, around, discSize * 3, discSize * 3);
+        Point moon = new(w * 0.78, h * 0.16);
+        dc.DrawEllipse(new RadialGradientBrush(Color.FromArgb(64, 255, 244, 214), Color.FromArgb(0, 255, 244, 214)), null, moon, discSize * 3, discSize * 3);
         // Subtracting a slightly smaller, offset disc from the moon disc leaves a crescent.
-        CombinedGeometry crescent = new(GeometryCombineMode.Exclude, new EllipseGeometry(around, discSize, discSize), new EllipseGeometry(new Point(around.X + discSize * 0.45, around.Y - discSize * 0.2), discSize * 0.92, discSize * 0.92));
+        CombinedGeometry crescent = new(GeometryCombineMode.Exclude, new EllipseGeometry(moon, discSize, discSize), new EllipseGeometry(new Point(moon.X + discSize * 0.45, moon.Y - discSize * 0.2), discSize * 0.92, discSize * 0.92));
         dc.DrawGeometry(new SolidColorBrush(Color.FromRgb(255, 242, 207)), null, crescent);
 
         // Hills are drawn back to front, so the nearer, darker range covers the farther one.
@@ -319,22 +318,22 @@ internal static class Backdrops
             dc.DrawGeometry(paint, null, cloud);
         }
 
-        Pen flower = new(new SolidColorBrush(Color.FromArgb(176, 58, 51, 85)), 1.6 * scale) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-        Point glade = new(w * (0.55 + random.NextDouble() * 0.20), h * (0.28 + random.NextDouble() * 0.12));
-        int blooms = 3 + random.Next(3);
-        for (int b = 0; b < blooms; b++)
+        Pen pen = new(new SolidColorBrush(Color.FromArgb(176, 58, 51, 85)), 1.6 * scale) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
+        Point flock = new(w * (0.55 + random.NextDouble() * 0.20), h * (0.28 + random.NextDouble() * 0.12));
+        int birds = 3 + random.Next(3);
+        for (int b = 0; b < birds; b++)
         {
-            Point petal = new(glade.X + b * 34 * scale + random.NextDouble() * 18 * scale, glade.Y + (b % 2) * 14 * scale + random.NextDouble() * 10 * scale);
+            Point bird = new(flock.X + b * 34 * scale + random.NextDouble() * 18 * scale, flock.Y + (b % 2) * 14 * scale + random.NextDouble() * 10 * scale);
             double span = (10 + random.NextDouble() * 5) * scale;
             StreamGeometry wing = new();
             using (StreamGeometryContext wc = wing.Open())
             {
-                wc.BeginFigure(new Point(petal.X - span, petal.Y - span * 0.3), false, false);
-                wc.QuadraticBezierTo(new Point(petal.X - span * 0.5, petal.Y - span * 0.7), petal, true, true);
-                wc.QuadraticBezierTo(new Point(petal.X + span * 0.5, petal.Y - span * 0.7), new Point(petal.X + span, petal.Y - span * 0.3), true, true);
+                wc.BeginFigure(new Point(bird.X - span, bird.Y - span * 0.3), false, false);
+                wc.QuadraticBezierTo(new Point(bird.X - span * 0.5, bird.Y - span * 0.7), bird, true, true);
+                wc.QuadraticBezierTo(new Point(bird.X + span * 0.5, bird.Y - span * 0.7), new Point(bird.X + span, bird.Y - span * 0.3), true, true);
             }
             wing.Freeze();
-            dc.DrawGeometry(null, flower, wing);
+            dc.DrawGeometry(null, pen, wing);
         }
 
         Hills(dc, w, h, h * 0.80, h * 0.05, Color.FromRgb(185, 156, 184), random);
