@@ -99,7 +99,7 @@ internal static class CalendarArt
     /// on screen. Turn 0.25 gives the point radius to the right of the middle, and 0.5 the point
     /// straight below.
     /// </summary>
-    private static Point Round(double radius, double turn)
+    private static Point OnRing(double radius, double turn)
     {
         return new Point(Middle.X + radius * Math.Sin(2.0 * Math.PI * turn), Middle.Y - radius * Math.Cos(2.0 * Math.PI * turn));
     }
@@ -113,7 +113,7 @@ internal static class CalendarArt
 
         // Returns a fraction of the dial, centred in the day's own slot. With 365 days the first
         // day sits at 0.5/365 rather than on the top line.
-        static double Radians(DateOnly day, int count, Calendar.Days days)
+        static double Turn(DateOnly day, int count, Calendar.Days days)
         {
             return (day.DayNumber - days.From.DayNumber + 0.5) / count;
         }
@@ -125,11 +125,11 @@ internal static class CalendarArt
         {
             if (!marked.Contains(day) && day != today)
             {
-                double turn = Radians(day, count, days);
+                double turn = Turn(day, count, days);
                 // Ticks run from 59.5 to 68.5, straddling the ring of 64 where the stars and the
                 // sun sit.
-                Point inner = Round(59.5, turn);
-                Point outer = Round(59.5 + DayMark, turn);
+                Point inner = OnRing(59.5, turn);
+                Point outer = OnRing(59.5 + DayMark, turn);
                 if (day < today)
                 {
                     // A past day's mark is as firm as the time kept on it.
@@ -148,7 +148,7 @@ internal static class CalendarArt
 
         foreach (IGrouping<DateOnly, Calendar.Mark> group in days.Reached.GroupBy(m => m.Day))
         {
-            Point point = Round(YearRing, Radians(group.Key, count, days));
+            Point point = OnRing(YearRing, Turn(group.Key, count, days));
             Glow(canvas, point, 9, colors.Glow, 0.7);
             Star(canvas, point, 5, colors.Star, Tip(group, "reached"));
         }
@@ -157,12 +157,12 @@ internal static class CalendarArt
         foreach (IGrouping<DateOnly, Calendar.Mark> group in days.Ahead.GroupBy(m => m.Day)
                                                                 .Where(g => !days.Reached.Any(m => m.Day == g.Key)))
         {
-            Point point = Round(YearRing, Radians(group.Key, count, days));
+            Point point = OnRing(YearRing, Turn(group.Key, count, days));
             Star(canvas, point, 5, colors.Ahead, Tip(group, "coming up"));
         }
 
         // The sun is drawn after the ticks and stars so it lies on top of them.
-        Point sun = Round(YearRing, Radians(today, count, days));
+        Point sun = OnRing(YearRing, Turn(today, count, days));
         Glow(canvas, sun, 11, colors.Glow, 0.9);
         Dot(canvas, sun, 4, colors.Today, 1, "Today, " + today.ToString("MMM d", US));
 
@@ -170,7 +170,7 @@ internal static class CalendarArt
         {
             // The 15th puts each letter near the middle of its month's arc.
             DateOnly day = new(today.Year, month, 15);
-            Letter(canvas, "JFMAMJJASOND"[month - 1].ToString(), Round(LetterRing, Radians(day, count, days)), 8.5, colors.Soft);
+            Letter(canvas, "JFMAMJJASOND"[month - 1].ToString(), OnRing(LetterRing, Turn(day, count, days)), 8.5, colors.Soft);
         }
 
         // The year and the sunrises still ahead in it, in the middle of the dial.
@@ -280,7 +280,7 @@ internal static class CalendarArt
         {
             (DateOnly day, Moon.Day moon) = cycle[i];
             // Each day is centred in its slot on the ring, as on the year dial.
-            Point at = Round(MoonRing, (i + 0.5) / cycle.Count);
+            Point at = OnRing(MoonRing, (i + 0.5) / cycle.Count);
             bool isToday = day == today;
             if (isToday)
             {
@@ -293,12 +293,12 @@ internal static class CalendarArt
             MoonFace(canvas, at, isToday ? 5.2 : 4, moon.Fraction, tip);
         }
 
-        Moon.Day taday = SomedayDesk.Moon.On(today, null);
+        Moon.Day tonight = SomedayDesk.Moon.On(today, null);
         Point mid = new(Middle.X, Middle.Y - 30);
         Glow(canvas, mid, 26, MoonGlow, 0.35);
-        MoonFace(canvas, mid, MoonToday, taday.Fraction, Inspiration.MoonHeading(taday));
-        Text(canvas, Inspiration.MoonHeading(taday), Middle.Y - 8, 11.5, MonthInk, true);
-        Text(canvas, Inspiration.MoonNote(taday), Middle.Y + 8, 8.5, MonthSoft, false, 92);
+        MoonFace(canvas, mid, MoonToday, tonight.Fraction, Inspiration.MoonHeading(tonight));
+        Text(canvas, Inspiration.MoonHeading(tonight), Middle.Y - 8, 11.5, MonthInk, true);
+        Text(canvas, Inspiration.MoonNote(tonight), Middle.Y + 8, 8.5, MonthSoft, false, 92);
 
         // The next turning point of the year, with its full name and date in the tooltip.
         Seasons.Next next = Seasons.After(today, null);
@@ -519,7 +519,7 @@ internal static class CalendarArt
             bool hour = tick % 5 == 0;
             // Quarters are tested first, since every quarter is also an hour.
             double length = tick % 15 == 0 ? 10 : hour ? 7 : 3;
-            Mark(canvas, Round(FaceRing - length, tick / 60.0), Round(FaceRing, tick / 60.0),
+            Mark(canvas, OnRing(FaceRing - length, tick / 60.0), OnRing(FaceRing, tick / 60.0),
                 hour ? colors.Ink : colors.Soft, hour ? 0.9 : 0.5);
         }
 
@@ -591,8 +591,7 @@ internal static class CalendarArt
     private static Canvas Sky(Color top, Color bottom)
     {
         // An angle of 90 runs the gradient straight down, top colour at the top.
-        Canvas canvas = new() { Width = Width, Height = Height, Background = new LinearGradientBrush(top, bottom, 90) };
-        return canvas;
+        return new Canvas { Width = Width, Height = Height, Background = new LinearGradientBrush(top, bottom, 90) };
     }
 
     private static TextBlock Text(Canvas canvas, string words, double y, double size, Color color, bool serif = false, double? wrapWidth = null)
