@@ -157,15 +157,14 @@ internal static class Weather
             {
                 return false;
             }
-            var then = File.ReadAllText(hourly);
-            var ahead = File.ReadAllText(forecast);
+            var hourlyJson = File.ReadAllText(hourly);
+            var forecastJson = File.ReadAllText(forecast);
             // At is set to the file's time rather than now, so Freshness and the Recent check in
             // RefreshAsync count from the fetch and not from the start of the app. Hours that
             // ended while the app was closed are skipped; if every hour has ended, Read throws
             // FormatException and the saved pair is not used.
-            var now = Read(then, ahead, DateTimeOffset.Now) with { At = at };
-            latest = now;
-            latestForecast = ReadForecast(then, ahead, DateTimeOffset.Now) with { At = at };
+            latest = Read(hourlyJson, forecastJson, DateTimeOffset.Now) with { At = at };
+            latestForecast = ReadForecast(hourlyJson, forecastJson, DateTimeOffset.Now) with { At = at };
             latestZip = zip;
             Changed?.Invoke();
             return true;
@@ -218,13 +217,13 @@ internal static class Weather
         }
 
         // One refresh at a time, and none while the last reading of this place is still recent.
-        if (Busy || (zip == latestZip && latest is { } seen && DateTime.Now - seen.At < Recent))
+        if (busy || (zip == latestZip && latest is { } seen && DateTime.Now - seen.At < Recent))
         {
             return;
         }
         // This is set before the first await, so a second call that arrives while the requests are
-        // pending returns at the Busy check. The finally block clears it on every path.
-        Busy = true;
+        // pending returns at the busy check. The finally block clears it on every path.
+        busy = true;
 
         try
         {
@@ -267,12 +266,12 @@ internal static class Weather
         }
         finally
         {
-            Busy = false;
+            busy = false;
         }
     }
 
     /// <summary>Whether a refresh is already under way.</summary>
-    private static bool Busy;
+    private static bool busy;
 
     /// <summary>How long weather.gov gets before a read is given up on.</summary>
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
@@ -303,9 +302,9 @@ internal static class Weather
     internal static (string Forecast, string Hourly) ReadPoint(string json)
     {
         using var document = JsonDocument.Parse(json);
-        var found = document.RootElement.GetProperty("properties");
-        string forecast = found.GetProperty("forecast").GetString() ?? "";
-        string hourly = found.GetProperty("forecastHourly").GetString() ?? "";
+        var properties = document.RootElement.GetProperty("properties");
+        string forecast = properties.GetProperty("forecast").GetString() ?? "";
+        string hourly = properties.GetProperty("forecastHourly").GetString() ?? "";
         if (!forecast.StartsWith(Service, StringComparison.Ordinal) || !hourly.StartsWith(Service, StringComparison.Ordinal))
         {
             // A URL read from this document is requested next, so it must stay at weather.gov.
@@ -372,8 +371,8 @@ internal static class Weather
                 // else wet as Rain, with the name of the period it falls in.
                 int percent = soon.TryGetProperty("probabilityOfPrecipitation", out var chanceProperty) && chanceProperty.ValueKind == JsonValueKind.Object
                     && chanceProperty.TryGetProperty("value", out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt32() : 0;
-                string words1 = soon.GetProperty("shortForecast").GetString() ?? "";
-                Sky sky = SkyOf(words1);
+                string shortForecast = soon.GetProperty("shortForecast").GetString() ?? "";
+                Sky sky = SkyOf(shortForecast);
                 if (percent >= Likely && sky is Sky.Rain or Sky.Snow or Sky.Storm)
                 {
                     string what = sky is Sky.Storm ? "Storms" : sky is Sky.Snow ? "Snow" : "Rain";
@@ -414,13 +413,13 @@ internal static class Weather
             var date = DateOnly.FromDateTime(starts);
             int temperature = Fahrenheit(period);
             int chance = Chance(period);
-            string words1 = period.GetProperty("shortForecast").GetString() ?? "";
+            string shortForecast = period.GetProperty("shortForecast").GetString() ?? "";
             // A date can be reached twice, once by its day period and once by its night period, in
             // either order.
             int kept = days.FindIndex(d => d.Date == date);
             if (period.GetProperty("isDaytime").GetBoolean())
             {
-                var opened = new Day(date, temperature, null, SkyOf(words1), Tidy(words1), chance);
+                var opened = new Day(date, temperature, null, SkyOf(shortForecast), Tidy(shortForecast), chance);
                 if (kept < 0)
                 {
                     days.Add(opened);
@@ -434,7 +433,7 @@ internal static class Weather
             }
             else if (kept < 0)
             {
-                days.Add(new Day(date, null, temperature, SkyOf(words1), Tidy(words1), chance));
+                days.Add(new Day(date, null, temperature, SkyOf(shortForecast), Tidy(shortForecast), chance));
             }
             else
             {
@@ -484,13 +483,13 @@ internal static class Weather
         // And Rain" is Storm, and "Rain And Fog" is Rain. "partly" is tested before "cloud"
         // because "Partly Cloudy" contains both. Anything that matches none of them, such as
         // "Sunny", is Clear.
-        var probably = words.ToLowerInvariant();
-        return probably.Contains("thunder") ? Sky.Storm
-            : probably.Contains("snow") || probably.Contains("flurr") || probably.Contains("sleet") || probably.Contains("ice") || probably.Contains("blizzard") ? Sky.Snow
-            : probably.Contains("rain") || probably.Contains("shower") || probably.Contains("drizzle") ? Sky.Rain
-            : probably.Contains("fog") || probably.Contains("haze") || probably.Contains("smoke") || probably.Contains("dust") ? Sky.Fog
-            : probably.Contains("partly") || probably.Contains("mostly sunny") || probably.Contains("mostly clear") ? Sky.PartlyCloudy
-            : probably.Contains("cloud") || probably.Contains("overcast") ? Sky.Cloudy
+        var lower = words.ToLowerInvariant();
+        return lower.Contains("thunder") ? Sky.Storm
+            : lower.Contains("snow") || lower.Contains("flurr") || lower.Contains("sleet") || lower.Contains("ice") || lower.Contains("blizzard") ? Sky.Snow
+            : lower.Contains("rain") || lower.Contains("shower") || lower.Contains("drizzle") ? Sky.Rain
+            : lower.Contains("fog") || lower.Contains("haze") || lower.Contains("smoke") || lower.Contains("dust") ? Sky.Fog
+            : lower.Contains("partly") || lower.Contains("mostly sunny") || lower.Contains("mostly clear") ? Sky.PartlyCloudy
+            : lower.Contains("cloud") || lower.Contains("overcast") ? Sky.Cloudy
             : Sky.Clear;
     }
 
