@@ -142,12 +142,12 @@ internal static class Outlooks
                 foreach (string kind in new[] { "temp", "prcp" })
                     wanted.Add(($"{SeasonAt}lead{month}_{kind}.kml",
                         $"lead{month}_{kind}.kml", SeasonAge));
-        foreach ((string address, string file, TimeSpan Age) in wanted)
+        foreach ((string address, string file, TimeSpan age) in wanted)
         {
             string path = Path.Combine(Folder, file);
             // Age runs from the last write, and a download replaces the file, so age is measured
             // from the last successful fetch.
-            if (File.Exists(path) && DateTime.Now - File.GetLastWriteTime(path) < Age)
+            if (File.Exists(path) && DateTime.Now - File.GetLastWriteTime(path) < age)
                 continue;
             try
             {
@@ -185,8 +185,8 @@ internal static class Outlooks
             return;
         // This is true when the kept place is missing or isn't this exact place. A move alone is
         // enough to raise Changed.
-        bool current = latestPlace is not (double la, double lo) || la != latitude || lo != longitude;
-        bool different = current || result != week2 || !lookahead.SequenceEqual(seasons);
+        bool moved = latestPlace is not (double la, double lo) || la != latitude || lo != longitude;
+        bool different = moved || result != week2 || !lookahead.SequenceEqual(seasons);
         (week2, seasons, latestPlace) = (result, lookahead, (latitude, longitude));
         if (different)
             Changed?.Invoke();
