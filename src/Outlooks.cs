@@ -178,8 +178,7 @@ internal static class Outlooks
                         Path.Combine(Folder, $"lead{month}_prcp.kml"),
                         (latitude, longitude)) is Outlook outlook)
                         ahead.Add(outlook);
-            // The cast gives the tuple the declared list type.
-            return (read, (IReadOnlyList<Outlook>)ahead);
+            return (read, ahead);
         });
         if (clears != clearsBefore)
             return;
