@@ -182,8 +182,8 @@ static class Numerology
         // Every Reduce here passes false, so the result is always 1 to 9, which DayThemes covers.
         // For a 7/4 birthday on 2024-03-15: 2024 gives 8, then 7+4+8=19 gives 1, and 1+3+15=19
         // gives 1.
-        var month = Reduce(birthday.Month + birthday.Day + Reduce(day.Year, false), false);
-        return Reduce(month + day.Month + day.Day, false);
+        var personalYear = Reduce(birthday.Month + birthday.Day + Reduce(day.Year, false), false);
+        return Reduce(personalYear + day.Month + day.Day, false);
     }
 
     /// <summary>
