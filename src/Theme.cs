@@ -197,8 +197,7 @@ internal static class Theme
         }, null, whole));
         // The unit viewbox is stretched over the whole element, so the glow scales with the
         // element's size instead of tiling.
-        DrawingBrush brush = new DrawingBrush(tile) { Stretch = Stretch.Fill, Viewbox = new Rect(0, 0, 1, 1), ViewboxUnits = BrushMappingMode.Absolute };
-        return Frozen(brush);
+        return Frozen(new DrawingBrush(tile) { Stretch = Stretch.Fill, Viewbox = new Rect(0, 0, 1, 1), ViewboxUnits = BrushMappingMode.Absolute });
     }
 
     private static Brush Sheen(uint top, uint bottom) =>
@@ -639,13 +638,12 @@ internal static class Theme
         if (box is TextBox text) text.Paint(TextBoxBase.CaretBrushProperty, "SD.Ink");
         box.FontFamily = Sans;
         box.Padding = new Thickness(2, 1, 2, 1);
-        Border pill = new Border
+        Border field = new Border
         {
             BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(12),
             Padding = new Thickness(10, 7, 10, 7), Margin = box.Margin, Child = box,
-        };
-        Border field = pill.Paint(Border.BackgroundProperty, "SD.FieldBack")
-                           .Paint(Border.BorderBrushProperty, "SD.Line");
+        }.Paint(Border.BackgroundProperty, "SD.FieldBack")
+         .Paint(Border.BorderBrushProperty, "SD.Line");
         box.Margin = new Thickness(0);
         // The handlers re-point the resource reference instead of setting a brush, so a change of
         // colors still repaints the border while the field has focus.
