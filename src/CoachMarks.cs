@@ -66,7 +66,7 @@ sealed class CoachMarks
             Width = HintGap, Height = HintGap,
         };
         // WS_EX_NOACTIVATE | WS_EX_TRANSPARENT
-        ring.SourceInitialized += (_, _) => Native.AddExStyle(new WindowInteropHelper(ring).Handle, 0x08000000 | 0x20);
+        ring.SourceInitialized += (_, _) => Native.AddExStyle(new WindowInteropHelper(ring).Handle, Native.WS_EX_NOACTIVATE | 0x20);
 
         // With the card's MinWidth of 360, the text wraps between 360 and 380 wide instead of
         // stretching the window.
@@ -98,8 +98,7 @@ sealed class CoachMarks
             SizeToContent = SizeToContent.WidthAndHeight, Content = card,
             WindowStartupLocation = WindowStartupLocation.Manual, Left = -32000, Top = -32000,
         };
-        // WS_EX_NOACTIVATE
-        hint.SourceInitialized += (_, _) => Native.AddExStyle(new WindowInteropHelper(hint).Handle, 0x08000000);
+        hint.SourceInitialized += (_, _) => Native.AddExStyle(new WindowInteropHelper(hint).Handle, Native.WS_EX_NOACTIVATE);
     }
 
     /// <summary>
@@ -136,7 +135,7 @@ sealed class CoachMarks
         double w = t.Width, h = t.Height;
         // Height is above zero here, so the division is defined. A 80x100 target (ratio 0.8)
         // becomes a 100 circle. A 300x60 target becomes 300x180.
-        double ratio = (double)w / h;
+        double ratio = w / h;
         if (ratio is > 0.7 and < 1.4) w = h = Math.Max(w, h);
         else h = Math.Max(h, w * WideRingShare);
         // 26 DIPs of padding in device pixels. At scale 1.5 that is 39, making the ring 78 wider
