@@ -167,12 +167,11 @@ sealed class AdComb : Window
     public void Follow()
     {
         if (cell is not { } key || board.CellCorner(key.Item1, key.Item2) is not (var x, var y, var scale)) return;
-        var helper = new System.Windows.Interop.WindowInteropHelper(this);
-        var handle = helper.EnsureHandle();
+        var handle = new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
         // The window is bigger than the face by Room on each side, so it is pulled back by Room in
         // device pixels. At scale 1.5 that is 27, so the face's corner lands on the cell's corner.
         var gap = (int)Math.Round(Room * scale);    // the card's own face starts this far in
-        Native.SetWindowPos(handle, IntPtr.Zero, (int)x - gap, (int)y - gap, 0, 0,
+        Native.SetWindowPos(handle, IntPtr.Zero, x - gap, y - gap, 0, 0,
             Native.SWP_NOSIZE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE);
         player?.Follow();
     }
