@@ -78,12 +78,12 @@ internal sealed class AdWall : Window
         ShowActivated = false;
         Title = ad != null ? $"{ad.Name}: ad" : "SomedayDesk intro";
 
-        Width = 5 * Comb.Width;
+        Width = Comb.PanelWidth;
         Height = Comb.Height + 306;
 
         // The clip is clipped to the outlines of the covered cells, measured from the
         // wall's top left corner.
-        Point top = Comb.At(FirstRow, 0) - new Vector(Comb.Width / 2, 102);
+        Point top = Comb.At(FirstRow, 0) - new Vector(Comb.Width / 2, Comb.Radius);
         // Nonzero, so where two outlines overlap the area stays filled; the default EvenOdd rule
         // would cut a hole there.
         var cells = new GeometryGroup { FillRule = FillRule.Nonzero };
