@@ -230,7 +230,7 @@ internal static class Reminders
         var timed = all.Where(r => r.IsAppointment && r.Date == today).OrderBy(r => r.Time);
         // Three days on: on Monday this is Thursday, inclusive. Overdue dated to-dos also pass the
         // test.
-        var ahead = DateOnly.FromDateTime(today.ToDateTime(TimeOnly.MinValue).AddDays(3));
+        var ahead = today.AddDays(DaysAhead);
         // Undated to-dos sort after every dated one.
         var later = all.Where(r => r.Time is null && r.DoneOn is null && (r.Date is null || r.Date <= ahead))
                        .OrderBy(r => r.Date ?? DateOnly.MaxValue);
