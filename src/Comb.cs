@@ -42,7 +42,7 @@ static class Comb
         // Even rows hold 4 cells and odd rows 5, so 18 cells in all. Odd rows fill the full 5 ×
         // Width.
         for (int row = 0; row < PanelRows; row++)
-            for (int column = 0; column < ((row % 2 + 2) % 2 == 1 ? 5 : 4); column++)
+            for (int column = 0; column < (Odd(row) ? 5 : 4); column++)
                 yield return (row, column);
     }
 
@@ -54,7 +54,7 @@ static class Comb
     {
         yield return (row, column - 1);
         yield return (row, column + 1);
-        int left = (row % 2 + 2) % 2 == 1 ? column - 1 : column;
+        int left = Odd(row) ? column - 1 : column;
         foreach (int r in new[] { row - 1, row + 1 })
         {
             yield return (r, left);
