@@ -24,13 +24,12 @@ internal static class Strengths
         var strength = strengths[turn % strengths.Length];
 
         // Null or all-blank goals fall back to the plain line.
-        var goal = (goals ?? Array.Empty<string>()).Select(g => g.Trim()).Where(g => g.Length > 0).ToArray();
-        if (goal.Length == 0) return new Pick(strength, strength.Plain, null);
+        var given = (goals ?? Array.Empty<string>()).Select(g => g.Trim()).Where(g => g.Length > 0).ToArray();
+        if (given.Length == 0) return new Pick(strength, strength.Plain, null);
 
         // Each full round through the strengths moves on to the next goal.
-        var raw = goal[(turn / strengths.Length) % goal.Length].TrimEnd('.', '!', ' ');
+        string text = given[(turn / strengths.Length) % given.Length].TrimEnd('.', '!', ' ');
 
-        string text = raw;
         // A goal longer than 48 characters keeps 47, drops trailing spaces and gains an ellipsis,
         // so it never exceeds 48; a 60-character goal becomes 47 characters plus "…".
         if (text.Length > LongestGoal) text = text[..(LongestGoal - 1)].TrimEnd() + "…";
