@@ -98,7 +98,7 @@ internal sealed class Widget
     public CalendarSpan Span { get; set; }
 
     /// <summary>
-    /// A Weather card's facts to show (the view's bits).
+    /// A Weather card's facts to show.
     /// </summary>
     public WeatherView View { get; set; }
 
@@ -108,7 +108,7 @@ internal sealed class Widget
     public PcView Gauge { get; set; }
 
     /// <summary>
-    /// A tally card's goal and unit.
+    /// A tally card's goal.
     /// </summary>
     public double Target { get; set; }
 
