@@ -114,8 +114,8 @@ sealed class Board
     /// along with the board's.</summary>
     public Func<(Native.RECT rect, BitmapSource picture)?>? PanelPicture { get; set; }
 
-    /// <summary>Every board's picture pieces, in board order.</summary>
-    public Func<IReadOnlyList<(Native.RECT monitor, double scale, BitmapSource piece, bool alpha)>>? SharedPieces { get; set; }
+    /// <summary>The panel's and the ad's pictures and where they stand, for a shared picture of the board.</summary>
+    public Func<IReadOnlyList<(Native.RECT where, double scale, BitmapSource piece, bool isAd)>>? SharedPieces { get; set; }
 
     public bool Hidden => settings.BoardHidden;
     public DisplayMode Display => settings.Display;
@@ -289,7 +289,7 @@ sealed class Board
         return null;
     }
     /// <summary>Every comb slot a new card could take right now.</summary>
-    public List<Slot> AdSlots()
+    public List<Slot> FreeSlots()
     {
         if (PanelComb?.Invoke() is not { } panel) return new();
         var footprints = windows.SelectMany(w => w.Footprints()).Where(f => f.Widget.Row is null).Select(f => f.Area).ToList();

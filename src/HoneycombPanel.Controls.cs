@@ -202,7 +202,7 @@ internal sealed partial class HoneycombPanel : Canvas
                 Minimum = least,
                 Maximum = most,
                 Value = value,
-                Width = CellWidth - 56,
+                Width = CellWidth - SmallIcon,
                 SmallChange = 0.05,
                 LargeChange = 0.15,
                 IsMoveToPointEnabled = true,
@@ -224,7 +224,7 @@ internal sealed partial class HoneycombPanel : Canvas
 
             // Both end labels share the slider's width, so left and right sit under the slider's
             // two ends.
-            Grid ends = new() { Width = CellWidth - 56, Margin = new Thickness(0, 2, 0, 0) };
+            Grid ends = new() { Width = CellWidth - SmallIcon, Margin = new Thickness(0, 2, 0, 0) };
             ends.Children.Add(Theme.Paint(new TextBlock { Text = left, FontSize = 10.5, HorizontalAlignment = HorizontalAlignment.Left }, TextBlock.ForegroundProperty, "SD.SoftInk"));
             ends.Children.Add(Theme.Paint(new TextBlock { Text = right, FontSize = 10.5, HorizontalAlignment = HorizontalAlignment.Right }, TextBlock.ForegroundProperty, "SD.SoftInk"));
             to.Children.Add(ends);

@@ -220,7 +220,7 @@ internal sealed partial class HoneycombPanel : Canvas
     /// </summary>
     double PlateOpacity() => settings.WordGlow is { } glow
         ? Math.Clamp(glow, 0, MostGlow)
-        : (1 - Solidness()) / 0.85 * MostGlow;
+        : (1 - Solidness()) / OpenTabOverPicture * MostGlow;
 
     /// <summary>
     /// Kept within 0.15..1, so the panel never fades out entirely; 0.05 reads as 0.15.
@@ -420,7 +420,7 @@ internal sealed partial class HoneycombPanel : Canvas
 
     private void TitleButtons(bool picture)
     {
-        var buttons = new StackPanel { Width = CellWidth - 32 };
+        var buttons = new StackPanel { Width = CellWidth - ThumbSize };
         var today = new Button
         {
             Content = "Check off today", Style = Theme.Primary, FontSize = 13,
@@ -537,7 +537,7 @@ internal sealed partial class HoneycombPanel : Canvas
             // rest, peaking at 0.72 s of 1.8 s. Scale runs 0.3 to 1.0 and opacity up to 0.95.
             var wave = passed < 0.4 ? Math.Sin(passed / 0.4 * Math.PI / 2) : Math.Cos((passed - 0.4) / 0.6 * Math.PI / 2);
             star.Opacity = 0.95 * wave;
-            grow.ScaleX = grow.ScaleY = 0.3 + 0.7 * wave;
+            grow.ScaleX = grow.ScaleY = 0.3 + MenuDrawing * wave;
             // Turns ±45° over its life.
             spin.Angle = turn * passed;
         }

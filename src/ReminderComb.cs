@@ -138,7 +138,7 @@ internal sealed class ReminderComb : Window
     private (int Row, int Column) Home()
     {
         (int, int)? ad = adCell();
-        List<(int Row, int Column)> free = board.AdSlots().Select(s => (s.Row, s.Column)).Where(c => c != ad).ToList();
+        List<(int Row, int Column)> free = board.FreeSlots().Select(s => (s.Row, s.Column)).Where(c => c != ad).ToList();
         if (cell is { } kept && free.Contains(kept)) return kept;
         return Comb.FillOrder(free, leftFirst: false).Select(c => ((int Row, int Column)?)c).FirstOrDefault()
             ?? Comb.PanelCells().First(c => c != ad);

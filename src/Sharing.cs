@@ -31,7 +31,7 @@ internal static class Sharing
             .Where(window => window.Board == board && window.IsVisible)
             .Select(window => (window.Work, window.Picture()))];
         if (board.SharedPieces?.Invoke() is { } shared)
-            pieces.AddRange(shared.Select(piece => (piece.monitor, piece.piece)));
+            pieces.AddRange(shared.Select(piece => (piece.where, piece.piece)));
 
         int left = pieces.Count == 0 ? 0 : pieces.Min(piece => piece.Where.Left);
         int top = pieces.Count == 0 ? 0 : pieces.Min(piece => piece.Where.Top);
